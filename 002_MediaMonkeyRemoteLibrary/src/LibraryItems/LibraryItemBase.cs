@@ -54,6 +54,14 @@ namespace MediaMonkey_Remote_Library.LibraryItems
             return format + count.ToString("n0");
         }
 
+        /// <summary>
+        /// The node shown in the library root; only the items listed there override it.
+        /// </summary>
+        public virtual Task<LibraryNode> GetRootNode()
+        {
+            throw new System.NotSupportedException(Type + " has no root node.");
+        }
+
         public abstract Task<LibraryNode[]> GetItems(string parentId, int offset, int limit, JObject additionalData = null);
         public abstract Task<int> GetItemCount(string parentId, JObject additionalData = null);
         public abstract Task<string> GetSongQuery(string parentId, JObject additionalData = null);

@@ -111,7 +111,7 @@ namespace MediaMonkey_Remote_Library.MediaMonkey
                 // round trip.
                 isConnected = isConnected == true || await MM5Conn.CheckConnection();
 
-                MediaMonkeyStatus = isConnected ? MediaMonkeyStatus.Connected : MediaMonkeyStatus.Disconnected;
+                MediaMonkeyStatus = isConnected ? MediaMonkeyStatus.RunningAndConnected : MediaMonkeyStatus.RunningButUnconnectable;
             }
             catch (Exception ex)
             {
@@ -164,7 +164,7 @@ namespace MediaMonkey_Remote_Library.MediaMonkey
             // Runs after both success and failure so the status always reflects the final outcome.
             await CheckMediaMonkeyStatus();
 
-            if (MediaMonkeyStatus != MediaMonkeyStatus.Connected)
+            if (MediaMonkeyStatus != MediaMonkeyStatus.RunningAndConnected)
                 logger.Warn("Still not connected to MM!");
         }
     }

@@ -19,7 +19,7 @@ namespace MediaMonkey_Remote_Library.MediaMonkey5
 
         public Task<JArray> Query(string sql)
         {
-            return _conn.GetJArray("mmrHelper.db.queryAsync('" + sql + "');");
+            return _conn.GetJArray("mmrHelper.db.queryAsync(" + Js.ToJs(sql) + ");");
         }
 
         public async Task<T[]> Query<T>(string sql, Func<JArray, T> rowToObjectFunc)
@@ -29,7 +29,7 @@ namespace MediaMonkey_Remote_Library.MediaMonkey5
 
         public async Task<T> FirstOrDefault<T>(string sql, Func<JArray, T> rowToObjectFunc)
         {
-            var res = await _conn.GetJArray("mmrHelper.db.firstAsync('" + sql + "');");
+            var res = await _conn.GetJArray("mmrHelper.db.firstAsync(" + Js.ToJs(sql) + ");");
             if (res == null || res.Count < 1) return default(T);
             return rowToObjectFunc(res);
         }
@@ -45,7 +45,7 @@ namespace MediaMonkey_Remote_Library.MediaMonkey5
 
         public async Task<T[]> QueryRaw<T>(string sql, string[] fields, Func<JObject, T> extractionFunc = null)
         {
-            var query = $"mmrHelper.db.queryObjectsAsync('{sql}', " + Js.ToJs(fields, true) + ");";
+            var query = "mmrHelper.db.queryObjectsAsync(" + Js.ToJs(sql) + ", " + Js.ToJs(fields, true) + ");";
             if (extractionFunc != null)
             {
                 return (await _conn.Get<JObject[]>(query, MediaMonkeyChromeConnection.LongTimeout)).Select(extractionFunc).ToArray();
@@ -58,7 +58,7 @@ namespace MediaMonkey_Remote_Library.MediaMonkey5
 
         public async Task<T> FirstOrDefaultRaw<T>(string sql, string[] fields, Func<JObject, T> extractionFunc = null)
         {
-            var query = $"mmrHelper.db.firstObjectAsync('{sql}', " + Js.ToJs(fields, true) + ");";
+            var query = "mmrHelper.db.firstObjectAsync(" + Js.ToJs(sql) + ", " + Js.ToJs(fields, true) + ");";
             if (extractionFunc != null)
             {
                 var res = await _conn.Get<JObject>(query);
@@ -86,7 +86,7 @@ namespace MediaMonkey_Remote_Library.MediaMonkey5
 
         internal async Task<int> Count(string sql)
         {
-            return await _conn.Get<int>("mmrHelper.db.countAsync('" + sql + "');");
+            return await _conn.Get<int>("mmrHelper.db.countAsync(" + Js.ToJs(sql) + ");");
         }
 
         public async Task<JObject> GetTrackById(int id)

@@ -73,11 +73,11 @@ namespace MediaMonkey_Remote_Library.Communication.Network
 			SetJson("d", data);
 		}
 
-		public void SetData(IEnumerable<IJsonSerializable> nodes, bool setCount = false)
+		public void SetData(IEnumerable<IJsonSerializable> nodes, bool includeCount = false)
 		{
 			var arr = nodes.Select(p => p.GetJson()).ToArray();
 			SetJson("d", arr);
-			if (setCount) SetJson("count", arr.Length);
+			if (includeCount) SetJson("count", arr.Length);
 		}
 
 		public void SetStatus(object data)

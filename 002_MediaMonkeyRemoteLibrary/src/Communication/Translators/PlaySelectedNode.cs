@@ -30,7 +30,7 @@ namespace MediaMonkey_Remote_Library.Communication.Translators
         }
 
         /// <summary>
-        /// Recursively expands folder-type nodes until only SongList nodes remain, keeping input
+        /// Recursively expands folder-type nodes until only Song nodes remain, keeping input
         /// order. Each non-song node costs one GetContents call per level.
         /// </summary>
         public static async Task<List<PlaySelectedNode>> Flatten(Library.Library lib, IEnumerable<PlaySelectedNode> nodes)
@@ -38,13 +38,13 @@ namespace MediaMonkey_Remote_Library.Communication.Translators
             var final = new List<PlaySelectedNode>();
             foreach (PlaySelectedNode node in nodes)
             {
-                if (node.Type == DataType.SongList)
+                if (node.Type == DataType.Song)
                 {
                     final.Add(node);
                 }
                 else
                 {
-                    final.AddRange(await Flatten(lib, (await lib.GetContents(node.Type, node.Id)).Select(FromLibraryNode)));
+                    final.AddRange(await Flatten(lib, (await lib.GetContents(node.Type, node.Id, 0, 0)).Select(FromLibraryNode)));
                 }
             }
             return final;

@@ -32,8 +32,8 @@ namespace MediaMonkey_Remote_Library.Communication.Translators
             {
                 switch (req.Command)
                 {
-                    case Commands.MediaMonkey5Client:
-                    case Commands.MediaMonkey4Client:
+                    case Commands.TooOldClient:
+                    case Commands.InvalidClient:
                         logger.Warn("Request invalid; too old.");
                         req.ReplyClientOutOfDate(req.CommunicationVersion);
                         return;

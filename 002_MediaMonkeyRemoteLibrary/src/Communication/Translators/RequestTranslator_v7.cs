@@ -176,7 +176,7 @@ namespace MediaMonkey_Remote_Library.Communication.Translators
                     case Commands.SetBalance:
                         // Clients send balance as 0..200 with 100 as centre, so 150 becomes a
                         // panning of 50; CreateStatus maps it back with Panning * 100 + 100.
-                        await _controller.Player5.SetPanningAsync((double)(req.GetArgumentAsInt(0) - 100));
+                        await _controller.Player5.SetPanningAsync(req.GetArgumentAsInt(0) - 100);
                         break;
                     case Commands.SystemVolume:
                         // A failure here only sets an error on the reply; the outer catch and its

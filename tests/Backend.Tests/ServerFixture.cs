@@ -1,0 +1,122 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Backend.Tests
+{
+    /// <summary>
+    /// Runs the real server program under Mono with its data folder in a temporary place, and
+    /// talks to it over TCP as the phone does: one JSON request a line, a reply ending in &lt;EOF&gt;.
+    /// </summary>
+    public sealed class ServerProcess : IDisposable
+    {
+        public static readonly string Root = FindRoot();
+        public static readonly string Win32 = Path.Combine(Root, "stubs", "win32");
+
+        public string Home { get; }
+        public string DataFolder => Path.Combine(Home, "MMRemote5 Server");
+        public string Win32Log => Path.Combine(Home, "win32.log");
+        public int Port { get; }
+        public Process Process { get; private set; }
+        private TcpClient _tcp;
+
+        public ServerProcess(JObject settings = null, string home = null)
+        {
+            Home = home ?? Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "mmr-" + Guid.NewGuid().ToString("N"))).FullName;
+            settings = settings ?? new JObject();
+            Port = settings.Value<int?>("Port") ?? 20000 + new Random().Next(20000);
+            settings["Port"] = Port;
+            Directory.CreateDirectory(DataFolder);
+            var file = Path.Combine(DataFolder, "settings.json");
+            if (File.Exists(file)) settings.Merge(JObject.Parse(File.ReadAllText(file)), new JsonMergeSettings { MergeArrayHandling = MergeArrayHandling.Replace });
+            File.WriteAllText(file, settings.ToString());
+            Start();
+        }
+
+        public void Start()
+        {
+            var psi = new ProcessStartInfo("mono", Quote(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MMRemote5Server.exe")))
+            {
+                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
+            };
+            psi.EnvironmentVariables["HOME"] = Home;
+            psi.EnvironmentVariables["XDG_CONFIG_HOME"] = Home;
+            psi.EnvironmentVariables["LD_LIBRARY_PATH"] = Win32;
+            psi.EnvironmentVariables["PATH"] = Win32 + ":" + Environment.GetEnvironmentVariable("PATH");
+            psi.EnvironmentVariables["WIN32_STUB_LOG"] = Win32Log;
+            Process = Process.Start(psi);
+            Process.OutputDataReceived += (s, e) => { };
+            Process.ErrorDataReceived += (s, e) => { };
+            Process.BeginOutputReadLine();
+            Process.BeginErrorReadLine();
+            WaitFor(() => { try { using (new TcpClient("127.0.0.1", Port)) return true; } catch (SocketException) { return false; } }, 30);
+        }
+
+        /// <summary>Sends one command of communication version 100 and returns the reply.</summary>
+        public JObject Send(object command, params object[] args)
+        {
+            return Request(new JObject { ["c"] = (int)command, ["a"] = new JArray(args.Select(a => a.ToString())) });
+        }
+
+        /// <summary>Sends a request, with the test client's id and version 100 unless it names others.</summary>
+        public JObject Request(JObject req)
+        {
+            if (req["cv"] == null) req["cv"] = 100;
+            if (req["id"] == null) req["id"] = "test-client";
+            return JObject.Parse(SendRaw(req.ToString(Newtonsoft.Json.Formatting.None)));
+        }
+
+        public string SendRaw(string line)
+        {
+            if (_tcp == null || !_tcp.Connected) _tcp = new TcpClient("127.0.0.1", Port) { ReceiveTimeout = 70000 };
+            var stream = _tcp.GetStream();
+            var bytes = Encoding.UTF8.GetBytes(line + "\n");
+            stream.Write(bytes, 0, bytes.Length);
+            var sb = new StringBuilder();
+            var buffer = new byte[65536];
+            while (!sb.ToString().EndsWith("<EOF>"))
+            {
+                var n = stream.Read(buffer, 0, buffer.Length);
+                if (n == 0) break;
+                sb.Append(Encoding.UTF8.GetString(buffer, 0, n));
+            }
+            return sb.ToString().Substring(0, Math.Max(0, sb.Length - 5));
+        }
+
+        public void Stop()
+        {
+            _tcp?.Close();
+            _tcp = null;
+            try { if (!Process.HasExited) Process.Kill(); Process.WaitForExit(5000); } catch (InvalidOperationException) { }
+        }
+
+        public void Dispose() => Stop();
+
+        public static void WaitFor(Func<bool> condition, int seconds)
+        {
+            var end = DateTime.Now.AddSeconds(seconds);
+            while (!condition())
+            {
+                if (DateTime.Now > end) throw new TimeoutException("Condition not met in " + seconds + " s.");
+                Thread.Sleep(200);
+            }
+        }
+
+        public static string Quote(string s) => "\"" + s + "\"";
+
+        private static string FindRoot()
+        {
+            var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            while (!File.Exists(Path.Combine(dir.FullName, "Backend.slnx"))) dir = dir.Parent;
+            return dir.FullName;
+        }
+    }
+}
