@@ -31,13 +31,12 @@ namespace Backend.Tests
         public ServerProcess(JObject settings = null, string home = null)
         {
             Home = home ?? Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "mmr-" + Guid.NewGuid().ToString("N"))).FullName;
-            settings = settings ?? new JObject();
-            Port = settings.Value<int?>("Port") ?? 20000 + new Random().Next(20000);
-            settings["Port"] = Port;
             Directory.CreateDirectory(DataFolder);
             var file = Path.Combine(DataFolder, "settings.json");
-            if (File.Exists(file)) settings.Merge(JObject.Parse(File.ReadAllText(file)), new JsonMergeSettings { MergeArrayHandling = MergeArrayHandling.Replace });
-            File.WriteAllText(file, settings.ToString());
+            var all = File.Exists(file) ? JObject.Parse(File.ReadAllText(file)) : new JObject { ["Port"] = 20000 + new Random().Next(20000) };
+            all.Merge(settings ?? new JObject());
+            Port = all.Value<int>("Port");
+            File.WriteAllText(file, all.ToString());
             Start();
         }
 
@@ -117,6 +116,40 @@ namespace Backend.Tests
             var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
             while (!File.Exists(Path.Combine(dir.FullName, "Backend.slnx"))) dir = dir.Parent;
             return dir.FullName;
+        }
+    }
+
+    /// <summary>
+    /// The MediaMonkey stand-in (stubs/MediaMonkey, built with the solution) on 127.0.0.1:9222,
+    /// with a fresh copy of its sample library in memory.
+    /// </summary>
+    public sealed class MediaMonkeyProcess : IDisposable
+    {
+        public static readonly string Executable = Path.Combine(ServerProcess.Root, "stubs", "MediaMonkey", "bin", "Debug", "net10.0", "MediaMonkey");
+        public Process Process { get; }
+
+        public MediaMonkeyProcess()
+        {
+            Process = Process.Start(new ProcessStartInfo(Executable) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+            Process.OutputDataReceived += (s, e) => { };
+            Process.ErrorDataReceived += (s, e) => { };
+            Process.BeginOutputReadLine();
+            Process.BeginErrorReadLine();
+            ServerProcess.WaitFor(() => { try { using (new TcpClient("127.0.0.1", 9222)) return true; } catch (SocketException) { return false; } }, 30);
+        }
+
+        /// <summary>Starts the stand-in and a server, and waits until the server is connected to it.</summary>
+        public static (MediaMonkeyProcess, ServerProcess) StartWithServer(JObject settings = null)
+        {
+            var mm = new MediaMonkeyProcess();
+            var server = new ServerProcess(settings);
+            ServerProcess.WaitFor(() => server.Send(MediaMonkey_Remote_Library.Communication.Commands.GetStatus).Value<int>("s") == 0, 60);
+            return (mm, server);
+        }
+
+        public void Dispose()
+        {
+            try { if (!Process.HasExited) Process.Kill(); Process.WaitForExit(5000); } catch (InvalidOperationException) { }
         }
     }
 }

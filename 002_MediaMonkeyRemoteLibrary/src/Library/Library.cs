@@ -334,8 +334,8 @@ namespace MediaMonkey_Remote_Library.Library
             acceptInteger("origYear", "Original year", 0);
             accept("origTitle", "Original title");
             accept("origArtist", "Original artist");
-            accept("discnumber", "Disc number");
-            accept("episodenumber", "Episode number");
+            accept("discNumber", "Disc number");
+            accept("episodeNumber", "Episode number");
             accept("conductor", "Conductor");
             accept("director", "Director");
             accept("composer", "Composer");

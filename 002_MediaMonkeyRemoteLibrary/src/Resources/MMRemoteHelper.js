@@ -56,7 +56,10 @@ window.mmrHelper=null;
         var list = await loaded(app.db.getTracklist('SELECT * FROM Songs WHERE ID IN (' + ids.join(',') + ')', -1)), byId = {};
         items(list).forEach(function (t) { byId[t.id] = t; });
         list.clear();
-        ids.forEach(function (id) { if (byId[id]) list.add(byId[id]); });
+        for (var i = 0, used = {}; i < ids.length; i++) {
+            if (byId[ids[i]]) list.add(used[ids[i]] ? await getTrack(ids[i]) : byId[ids[i]]); // a repeat gets its own entry
+            used[ids[i]] = true;
+        }
         return list;
     }
 
@@ -220,12 +223,13 @@ window.mmrHelper=null;
                 var list = await nowPlaying();
                 if (!inRange(list, index)) return 'Nothing to play.';
                 var t = list.getValue(index);
-                if (/Next$/.test(cmd)) {
-                    list.insert(Math.min(app.player.playlistPos + 1, list.count), t);
-                    return "Queued '" + t.title + "' to play next.";
-                }
-                if (/Last$/.test(cmd)) {
-                    list.add(t);
+                if (/(Next|Last)$/.test(cmd)) {
+                    var copy = await getTrack(t.id); // a list entry of its own, not a second reference to the same one
+                    if (/Next$/.test(cmd)) {
+                        list.insert(Math.min(app.player.playlistPos + 1, list.count), copy);
+                        return "Queued '" + t.title + "' to play next.";
+                    }
+                    list.add(copy);
                     return "Added '" + t.title + "' to the end.";
                 }
                 await app.player.setPlaylistPosAsync(index);
