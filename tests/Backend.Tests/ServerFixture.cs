@@ -25,6 +25,8 @@ namespace Backend.Tests
         public string DataFolder => Path.Combine(Home, "MMRemote5 Server");
         public string Win32Log => Path.Combine(Home, "win32.log");
         public int Port { get; }
+        /// <summary>The id that requests carry unless they name another.</summary>
+        public string ClientId { get; set; } = "test-client";
         public Process Process { get; private set; }
         private TcpClient _tcp;
 
@@ -69,7 +71,7 @@ namespace Backend.Tests
         public JObject Request(JObject req)
         {
             if (req["cv"] == null) req["cv"] = 100;
-            if (req["id"] == null) req["id"] = "test-client";
+            if (req["id"] == null) req["id"] = ClientId;
             return JObject.Parse(SendRaw(req.ToString(Newtonsoft.Json.Formatting.None)));
         }
 
@@ -109,6 +111,20 @@ namespace Backend.Tests
             }
         }
 
+        /// <summary>Writes clients.json with one client per (uuid, permissions) pair.</summary>
+        public static string HomeWithClients(params (string uuid, JObject permissions)[] clients)
+        {
+            var home = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "mmr-" + Guid.NewGuid().ToString("N"))).FullName;
+            var data = Directory.CreateDirectory(Path.Combine(home, "MMRemote5 Server")).FullName;
+            var list = new JArray(clients.Select(c => new JObject
+            {
+                ["Uuid"] = c.uuid, ["Name"] = c.uuid, ["Model"] = "Phone", ["CommunicationVersion"] = 100,
+                ["LastUpdated"] = DateTime.Now, ["Permissions"] = c.permissions
+            }));
+            File.WriteAllText(Path.Combine(data, "clients.json"), new JObject { ["Clients"] = list }.ToString());
+            return home;
+        }
+
         public static string Quote(string s) => "\"" + s + "\"";
 
         private static string FindRoot()
@@ -139,10 +155,10 @@ namespace Backend.Tests
         }
 
         /// <summary>Starts the stand-in and a server, and waits until the server is connected to it.</summary>
-        public static (MediaMonkeyProcess, ServerProcess) StartWithServer(JObject settings = null)
+        public static (MediaMonkeyProcess, ServerProcess) StartWithServer(JObject settings = null, string home = null)
         {
             var mm = new MediaMonkeyProcess();
-            var server = new ServerProcess(settings);
+            var server = new ServerProcess(settings, home);
             ServerProcess.WaitFor(() => server.Send(MediaMonkey_Remote_Library.Communication.Commands.GetStatus).Value<int>("s") == 0, 60);
             return (mm, server);
         }

@@ -19,20 +19,6 @@ namespace Backend.Tests
     {
         private static int Status(JObject reply) => reply.Value<int>("s");
 
-        /// <summary>Writes clients.json with one client per (uuid, permissions) pair.</summary>
-        private static string HomeWithClients(params (string uuid, JObject permissions)[] clients)
-        {
-            var home = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "mmr-" + Guid.NewGuid().ToString("N"))).FullName;
-            var data = Directory.CreateDirectory(Path.Combine(home, "MMRemote5 Server")).FullName;
-            var list = new JArray(clients.Select(c => new JObject
-            {
-                ["Uuid"] = c.uuid, ["Name"] = c.uuid, ["Model"] = "Phone", ["CommunicationVersion"] = 100,
-                ["LastUpdated"] = DateTime.Now, ["Permissions"] = c.permissions
-            }));
-            File.WriteAllText(Path.Combine(data, "clients.json"), new JObject { ["Clients"] = list }.ToString());
-            return home;
-        }
-
         [Fact]
         public void IdentifiesItself()
         {
@@ -57,7 +43,7 @@ namespace Backend.Tests
         [Fact]
         public void StoresClientsAndReadsThemBack()
         {
-            var home = HomeWithClients();
+            var home = ServerProcess.HomeWithClients();
             using (var server = new ServerProcess(home: home))
             {
                 // The request queues the question; it rides on the replies from the next one on.
@@ -90,7 +76,7 @@ namespace Backend.Tests
         [Fact]
         public void RefusesCommandsThePermissionsLack()
         {
-            var home = HomeWithClients(("blocked", new JObject { ["Read"] = false }));
+            var home = ServerProcess.HomeWithClients(("blocked", new JObject { ["Read"] = false }));
             using (var server = new ServerProcess(home: home))
             {
                 var lacking = server.Send(Commands.ComputerLock);
@@ -172,7 +158,7 @@ namespace Backend.Tests
                     }
                 }) { IsBackground = true }.Start();
 
-                var home = HomeWithClients(("admin", new JObject { ["Read"] = true, ["ComputerFull"] = true }));
+                var home = ServerProcess.HomeWithClients(("admin", new JObject { ["Read"] = true, ["ComputerFull"] = true }));
                 var settings = new JObject { ["UpdateUrl"] = $"http://127.0.0.1:{port}/update.xml" };
                 try
                 {

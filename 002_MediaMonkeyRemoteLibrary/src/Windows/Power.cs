@@ -67,6 +67,8 @@ namespace MediaMonkey_Remote_Library.Windows
                     form.Click += (s, e) => form.Close();
                     form.KeyDown += (s, e) => form.Close();
                     Application.Run(form);
+                    // Under Mono the closed window leaves the X display only once messages are pumped again.
+                    Application.DoEvents();
                 }
                 catch (Exception ex)
                 {
