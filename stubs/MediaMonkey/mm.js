@@ -145,8 +145,9 @@ var window = globalThis;
     };
     var root = new Playlist(0, '', -1);
 
-    // The player: its state lives here; the position moves with the clock while playing.
-    var songList = new List(), cur = null, pos = -1, playing = false, paused = false, at = 0, since = 0;
+    // The player: its state lives here; the position moves with the clock while playing. Like MediaMonkey, it starts with a
+    // now-playing list (as if restored from a last session): here the whole library.
+    var songList = tracklistOf('SELECT ID FROM Songs ORDER BY ID'), cur = null, pos = -1, playing = false, paused = false, at = 0, since = 0;
     var settings = { volume: 1, panning: 0, mute: false, shufflePlaylist: false, repeatPlaylist: false, repeatOne: false, stopAfterCurrentTrack: false };
     function changed(state) { fire(player, 'playbackState', state); }
     function position() { return playing && !paused ? at + Date.now() - since : at; }

@@ -58,7 +58,15 @@ namespace Backend.Tests
             Process.ErrorDataReceived += (s, e) => { };
             Process.BeginOutputReadLine();
             Process.BeginErrorReadLine();
-            WaitFor(() => { try { using (new TcpClient("127.0.0.1", Port)) return true; } catch (SocketException) { return false; } }, 30);
+            try
+            {
+                WaitFor(() => { try { using (new TcpClient("127.0.0.1", Port)) return true; } catch (SocketException) { return false; } }, 30);
+            }
+            catch (TimeoutException)
+            {
+                Stop();
+                throw;
+            }
         }
 
         /// <summary>Sends one command of communication version 100 and returns the reply.</summary>
@@ -151,16 +159,34 @@ namespace Backend.Tests
             Process.ErrorDataReceived += (s, e) => { };
             Process.BeginOutputReadLine();
             Process.BeginErrorReadLine();
-            ServerProcess.WaitFor(() => { try { using (new TcpClient("127.0.0.1", 9222)) return true; } catch (SocketException) { return false; } }, 30);
+            try
+            {
+                ServerProcess.WaitFor(() => { try { using (new TcpClient("127.0.0.1", 9222)) return true; } catch (SocketException) { return false; } }, 30);
+            }
+            catch (TimeoutException)
+            {
+                Dispose();
+                throw;
+            }
         }
 
         /// <summary>Starts the stand-in and a server, and waits until the server is connected to it.</summary>
         public static (MediaMonkeyProcess, ServerProcess) StartWithServer(JObject settings = null, string home = null)
         {
             var mm = new MediaMonkeyProcess();
-            var server = new ServerProcess(settings, home);
-            ServerProcess.WaitFor(() => server.Send(MediaMonkey_Remote_Library.Communication.Commands.GetStatus).Value<int>("s") == 0, 60);
-            return (mm, server);
+            ServerProcess server = null;
+            try
+            {
+                server = new ServerProcess(settings, home);
+                ServerProcess.WaitFor(() => server.Send(MediaMonkey_Remote_Library.Communication.Commands.GetStatus).Value<int>("s") == 0, 60);
+                return (mm, server);
+            }
+            catch (Exception)
+            {
+                server?.Dispose();
+                mm.Dispose();
+                throw;
+            }
         }
 
         public void Dispose()

@@ -29,7 +29,7 @@ namespace MediaMonkey_Remote_Library.LibraryItems
             // data is enabled.
             if (MMRS.Instance.Settings.SendFolderData)
             {
-                node.Album = "Albums: " + (await db.Count("SELECT COUNT(DISTINCT IDAlbum) FROM Songs WHERE ID IN ( SELECT Songs.IDAlbum FROM Songs, GenresSongs " +
+                node.Album = "Albums: " + (await db.Count("SELECT COUNT(DISTINCT IDAlbum) FROM Songs WHERE ID IN ( SELECT Songs.ID FROM Songs, GenresSongs " +
                                                           " WHERE GenresSongs.IDGenre='" + DbHelper.EscapeQuery(genreId) + "' " +
                                                           " AND Songs.ID=GenresSongs.IDSong " +
                                                           " AND Songs.AlbumArtist = '" + DbHelper.EscapeQuery(node.Title) + "')"));

@@ -54,7 +54,7 @@ namespace MediaMonkey_Remote_Library.LibraryItems
 
             LibraryNode[] folders = await GetFolders(Db, $"IDParentFolder = {DbHelper.EscapeQuery(parentId)}", 0, 0);
             var cutFolders = CutManually(folders, offset, limit);
-            if(cutFolders.count > 0)
+            if(cutFolders.count > 0 || limit < 1)
             {
                 var songs = await Song.GetSongs($"IDFolder = {DbHelper.EscapeQuery(parentId)}", cutFolders.offset, cutFolders.count, $"DiscNumber, CAST(TrackNumber as INTEGER)");
                 cutFolders.nodes = cutFolders.nodes.Concat(songs).ToArray();
@@ -65,7 +65,7 @@ namespace MediaMonkey_Remote_Library.LibraryItems
 
         private (LibraryNode[] nodes, int offset, int count) CutManually(LibraryNode[] array, int offset, int limit)
         {
-            var nodes = array.Skip(offset).Take(limit).ToArray();
+            var nodes = array.Skip(offset).Take(limit < 1 ? array.Length : limit).ToArray();
             if (nodes.Length == 0)
             {
                 offset -= array.Length;

@@ -128,7 +128,7 @@ namespace MediaMonkey_Remote_Library.LibraryItems
             if (type == SearchType.Artists)
             {
                 // replace author or such searches with only artist, as artistalbum basically shows 3 identical views.
-                var where = whereArguments.Replace(" OR AlbumArtist", "µ").Split('µ')[0];
+                var where = whereArguments.Replace(" OR AlbumArtist", ")µ").Split('µ')[0];
                 return await Artist.GetArtists(Db, where, offset, limit);
             }
 
@@ -198,7 +198,7 @@ namespace MediaMonkey_Remote_Library.LibraryItems
                 // listed items.
                 case SearchType.Artists:
                     // replace author or such searches with only artist, as artistalbum basically shows 3 identical views.
-                    var where = whereArguments.Replace(" OR AlbumArtist", "µ").Split('µ')[0];
+                    var where = whereArguments.Replace(" OR AlbumArtist", ")µ").Split('µ')[0];
                     return await Artist.GetArtistCount(Db, where);
 
                 case SearchType.Genres:

@@ -179,7 +179,7 @@ namespace MediaMonkey_Remote_Library.MediaMonkey5
 
         public async Task<bool> CheckConnection()
         {
-            if (this.Database == null || this.Player == null || this.CurrentlyPlaying == null) return false;
+            if (this.Database == null || this.Player == null || this.CurrentlyPlaying == null || _session.IsDisposed) return false;
             try
             {
                 if (DateTime.Now.Subtract(_lastConnectionSuccess).TotalSeconds < 10) return true;   // return true if last check has succeeded in the last 10 seconds
