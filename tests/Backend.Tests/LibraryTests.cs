@@ -312,10 +312,12 @@ namespace Backend.Tests
         public void LibraryCallsGiveTheNodesOfTheCommands()
         {
             var home = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "mmr-" + Guid.NewGuid().ToString("N"))).FullName;
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
+            var configHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
             WithServer(s =>
             {
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
                 var mmrs = MMRS.Instance ?? new MMRS();
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", configHome);
                 mmrs.Controller.LookForMediaMonkey().Wait();
                 var library = mmrs.Controller.Library;
 
