@@ -31,11 +31,8 @@ namespace MediaMonkey_Remote_Library.Library
         /// </summary>
         public string ArtPath
         {
-            get => null;
             set => ArtHash = MMRS.Instance.Controller.ArtBuffer.HandleArtPath(value);
         }
-
-        public bool ShouldSerializeArtPath() => false;
 
         /// <summary>
         /// Dates are integers YYYYMMDD whose month and day may be 0: 20050000 reads as 2005-01-01.
