@@ -168,12 +168,18 @@ namespace Backend.Tests
                         Assert.Contains("Update available: True", ReadShared(Path.Combine(server.DataFolder, "Logs", DateTime.Now.ToString("yyyy-MM-dd") + ".txt")));
 
                         Assert.Equal(0, Status(server.Request(new JObject { ["c"] = (int)Commands.LaunchUpdate, ["id"] = "admin" })));
-                        ServerProcess.WaitFor(() => requests >= 2, 60);
+                        try { ServerProcess.WaitFor(() => requests >= 2, 60); }
+                        catch (TimeoutException e)
+                        {
+                            var log = Path.Combine(server.DataFolder, "Updater-log.txt");
+                            throw new TimeoutException(e.Message + " Updater log:\n" + (File.Exists(log) ? ReadShared(log) : "none"), e);
+                        }
                     }
                 }
                 finally
                 {
-                    System.Diagnostics.Process.Start("pkill", "-f updater/_updater.exe").WaitForExit();
+                    // Ends this test's updater only: its command line holds the listener's port.
+                    System.Diagnostics.Process.Start("pkill", $"-f \"_updater.exe http://127.0.0.1:{port}/\"").WaitForExit();
                     http.Stop();
                 }
             }
