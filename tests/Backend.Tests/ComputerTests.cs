@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -18,8 +17,6 @@ namespace Backend.Tests
     /// </summary>
     public class ComputerTests
     {
-        private static int Status(JObject reply) => reply.Value<int>("s");
-
         private static string[] Log(ServerProcess server) =>
             File.Exists(server.Win32Log) ? File.ReadAllLines(server.Win32Log) : new string[0];
 
@@ -44,14 +41,14 @@ namespace Backend.Tests
                 foreach (var (command, call) in calls)
                 {
                     var count = Log(server).Length;
-                    Assert.Equal(0, Status(server.Send(command)));
+                    Assert.Equal(0, ServerTests.Status(server.Send(command)));
                     ServerProcess.WaitFor(() => Log(server).Length > count, 10);
                     Assert.Equal(call, Log(server).Last());
                 }
 
                 server.ClientId = "limited";
-                Assert.Equal(0, Status(server.Send(Commands.ComputerScreenOff)));
-                Assert.Equal((int)NetworkStatus.InvalidElevation, Status(server.Send(Commands.ComputerShutDown)));
+                Assert.Equal(0, ServerTests.Status(server.Send(Commands.ComputerScreenOff)));
+                Assert.Equal((int)NetworkStatus.InvalidElevation, ServerTests.Status(server.Send(Commands.ComputerShutDown)));
                 Thread.Sleep(1000);
                 Assert.Equal(new[] { "SendMessage(0xFFFF, 0x0112, 0xF170, 2)" }, Log(server).Skip(calls.Length));
             }
@@ -60,17 +57,17 @@ namespace Backend.Tests
         [Fact]
         public void BlackScreenCoversTheDisplayUntilAKey()
         {
-            var size = Xdotool("getdisplaygeometry").Trim().Replace(' ', 'x');
-            Func<string[]> covering = () => Xdotool("search --onlyvisible --maxdepth 1 --name \"\"")
-                .Split('\n').Where(w => w != "" && Xdotool("getwindowgeometry " + w).Contains("Position: 0,0") && Xdotool("getwindowgeometry " + w).Contains(size)).ToArray();
+            var size = ServerProcess.Xdotool("getdisplaygeometry").Trim().Replace(' ', 'x');
+            Func<string[]> covering = () => ServerProcess.Xdotool("search --onlyvisible --maxdepth 1 --name \"\"")
+                .Split('\n').Where(w => w != "" && ServerProcess.Xdotool("getwindowgeometry " + w).Contains("Position: 0,0") && ServerProcess.Xdotool("getwindowgeometry " + w).Contains(size)).ToArray();
             var before = covering().Length;
             using (var server = new ServerProcess())
             {
-                Assert.Equal(0, Status(server.Send(Commands.ComputerBlackScreen)));
+                Assert.Equal(0, ServerTests.Status(server.Send(Commands.ComputerBlackScreen)));
                 ServerProcess.WaitFor(() => covering().Length == before + 1, 30);
 
                 var half = size.Split('x').Select(n => int.Parse(n) / 2).ToArray();
-                Xdotool($"mousemove {half[0]} {half[1]} key Escape");
+                ServerProcess.Xdotool($"mousemove {half[0]} {half[1]} key Escape");
                 ServerProcess.WaitFor(() => covering().Length == before, 10);
             }
         }
@@ -83,16 +80,16 @@ namespace Backend.Tests
             using (mm)
             using (server)
             {
-                Assert.Equal(0, Status(server.Send(Commands.SystemVolume, 37)));
+                Assert.Equal(0, ServerTests.Status(server.Send(Commands.SystemVolume, 37)));
                 Assert.Equal(37, server.Send(Commands.GetStatus)["ns"].Value<int>("sv"));
 
                 // The endpoint refuses levels above 100; the reply carries the error.
                 var tooLoud = server.Send(Commands.SystemVolume, 150);
-                Assert.Equal((int)NetworkStatus.Failure, Status(tooLoud));
+                Assert.Equal((int)NetworkStatus.Failure, ServerTests.Status(tooLoud));
                 Assert.NotNull(tooLoud["e"]);
 
                 server.ClientId = "listener";
-                Assert.Equal((int)NetworkStatus.InvalidElevation, Status(server.Send(Commands.SystemVolume, 80)));
+                Assert.Equal((int)NetworkStatus.InvalidElevation, ServerTests.Status(server.Send(Commands.SystemVolume, 80)));
                 Assert.Equal(37, server.Send(Commands.GetStatus)["ns"].Value<int>("sv"));
             }
         }
@@ -127,13 +124,13 @@ namespace Backend.Tests
                 });
                 Func<JObject> status = () => (JObject)server.Send(Commands.GetStatus)["ns"];
 
-                Assert.Equal((int)NetworkStatus.InvalidElevation, Status(server.Send(Commands.SetSleepTimer)));
+                Assert.Equal((int)NetworkStatus.InvalidElevation, ServerTests.Status(server.Send(Commands.SetSleepTimer)));
                 server.Request(new JObject { ["c"] = (int)Commands.PlayLibraryNode, ["a"] = new JArray("2", "1"), ["j"] = new JObject() });
                 Assert.Equal(1, status().Value<int>("p"));
 
                 // A minute already past today is taken as tomorrow: the timer stays set.
                 var now = DateTime.Now;
-                Assert.Equal(0, Status(set(now.Hour, now.Minute - 1, Commands.ComputerLock)));
+                Assert.Equal(0, ServerTests.Status(set(now.Hour, now.Minute - 1, Commands.ComputerLock)));
                 Assert.Equal(now.AddMinutes(-1).ToString("HH:mm"), status()["st"].Value<string>("t"));
                 Assert.Equal((int)Commands.ComputerLock, status()["st"].Value<int>("c"));
 
@@ -152,16 +149,6 @@ namespace Backend.Tests
                 Assert.Null(after["st"]);
                 Assert.Null(after["p"]);
                 Assert.Equal(new[] { "SetSuspendState(0, 0, 0)" }, Log(server));
-            }
-        }
-
-        private static string Xdotool(string args)
-        {
-            using (var p = Process.Start(new ProcessStartInfo("xdotool", args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }))
-            {
-                var output = p.StandardOutput.ReadToEnd();
-                p.WaitForExit();
-                return output;
             }
         }
     }

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
@@ -44,29 +45,40 @@ namespace Backend.Tests
 
         public void Start()
         {
-            var psi = new ProcessStartInfo("mono", Quote(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MMRemote5Server.exe")))
-            {
-                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
-            };
+            var psi = new ProcessStartInfo("mono", Quote(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MMRemote5Server.exe")));
             psi.EnvironmentVariables["HOME"] = Home;
             psi.EnvironmentVariables["XDG_CONFIG_HOME"] = Home;
             psi.EnvironmentVariables["LD_LIBRARY_PATH"] = Win32;
             psi.EnvironmentVariables["PATH"] = Win32 + ":" + Environment.GetEnvironmentVariable("PATH");
             psi.EnvironmentVariables["WIN32_STUB_LOG"] = Win32Log;
-            Process = Process.Start(psi);
-            Process.OutputDataReceived += (s, e) => { };
-            Process.ErrorDataReceived += (s, e) => { };
-            Process.BeginOutputReadLine();
-            Process.BeginErrorReadLine();
+            Process = StartListening(psi, Port);
+        }
+
+        /// <summary>Starts a process with its output drained, and waits until it listens on the port; ends it if it never does.</summary>
+        public static Process StartListening(ProcessStartInfo psi, int port)
+        {
+            psi.UseShellExecute = false;
+            psi.RedirectStandardOutput = psi.RedirectStandardError = true;
+            var process = Process.Start(psi);
+            process.OutputDataReceived += (s, e) => { };
+            process.ErrorDataReceived += (s, e) => { };
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
             try
             {
-                WaitFor(() => { try { using (new TcpClient("127.0.0.1", Port)) return true; } catch (SocketException) { return false; } }, 30);
+                WaitFor(() => { try { using (new TcpClient("127.0.0.1", port)) return true; } catch (SocketException) { return false; } }, 30);
             }
             catch (TimeoutException)
             {
-                Stop();
+                End(process);
                 throw;
             }
+            return process;
+        }
+
+        public static void End(Process process)
+        {
+            try { if (!process.HasExited) process.Kill(); process.WaitForExit(5000); } catch (InvalidOperationException) { }
         }
 
         /// <summary>Sends one command of communication version 100 and returns the reply.</summary>
@@ -104,7 +116,7 @@ namespace Backend.Tests
         {
             _tcp?.Close();
             _tcp = null;
-            try { if (!Process.HasExited) Process.Kill(); Process.WaitForExit(5000); } catch (InvalidOperationException) { }
+            End(Process);
         }
 
         public void Dispose() => Stop();
@@ -135,6 +147,25 @@ namespace Backend.Tests
 
         public static string Quote(string s) => "\"" + s + "\"";
 
+        public static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            var port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        public static string Xdotool(string args)
+        {
+            using (var p = Process.Start(new ProcessStartInfo("xdotool", args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }))
+            {
+                var output = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                return output;
+            }
+        }
+
         private static string FindRoot()
         {
             var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
@@ -154,20 +185,7 @@ namespace Backend.Tests
 
         public MediaMonkeyProcess()
         {
-            Process = Process.Start(new ProcessStartInfo(Executable) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
-            Process.OutputDataReceived += (s, e) => { };
-            Process.ErrorDataReceived += (s, e) => { };
-            Process.BeginOutputReadLine();
-            Process.BeginErrorReadLine();
-            try
-            {
-                ServerProcess.WaitFor(() => { try { using (new TcpClient("127.0.0.1", 9222)) return true; } catch (SocketException) { return false; } }, 30);
-            }
-            catch (TimeoutException)
-            {
-                Dispose();
-                throw;
-            }
+            Process = ServerProcess.StartListening(new ProcessStartInfo(Executable), 9222);
         }
 
         /// <summary>Starts the stand-in and a server, and waits until the server is connected to it.</summary>
@@ -189,9 +207,6 @@ namespace Backend.Tests
             }
         }
 
-        public void Dispose()
-        {
-            try { if (!Process.HasExited) Process.Kill(); Process.WaitForExit(5000); } catch (InvalidOperationException) { }
-        }
+        public void Dispose() => ServerProcess.End(Process);
     }
 }

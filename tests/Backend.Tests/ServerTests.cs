@@ -17,7 +17,7 @@ namespace Backend.Tests
     /// </summary>
     public class ServerTests
     {
-        private static int Status(JObject reply) => reply.Value<int>("s");
+        internal static int Status(JObject reply) => reply.Value<int>("s");
 
         [Fact]
         public void IdentifiesItself()
@@ -137,7 +137,7 @@ namespace Backend.Tests
             var requests = 0;
             using (var http = new HttpListener())
             {
-                var port = FreePort();
+                var port = ServerProcess.FreePort();
                 http.Prefixes.Add($"http://127.0.0.1:{port}/");
                 http.Start();
                 new Thread(() =>
@@ -201,15 +201,6 @@ namespace Backend.Tests
             udp.Send(bytes, bytes.Length, new IPEndPoint(IPAddress.Loopback, port));
             var from = new IPEndPoint(IPAddress.Any, 0);
             return Encoding.ASCII.GetString(udp.Receive(ref from));
-        }
-
-        private static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            var port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
         }
 
         public static string ReadShared(string file)

@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using Xunit;
@@ -31,10 +30,7 @@ namespace Backend.Tests
         {
             Directory.CreateDirectory(App);
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AutoUpdater.exe"), Path.Combine(App, "AutoUpdater.exe"));
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            _url = "http://127.0.0.1:" + ((IPEndPoint)l.LocalEndpoint).Port + "/";
-            l.Stop();
+            _url = "http://127.0.0.1:" + ServerProcess.FreePort() + "/";
             _http.Prefixes.Add(_url);
             _http.Start();
             new Thread(() => { try { while (true) { var c = _http.GetContext(); ThreadPool.QueueUserWorkItem(_ => Answer(c)); } } catch { } }) { IsBackground = true }.Start();
@@ -98,20 +94,14 @@ namespace Backend.Tests
 
         string Log() => File.Exists(Path.Combine(Data, "Updater-log.txt")) ? File.ReadAllText(Path.Combine(Data, "Updater-log.txt")) : "";
 
-        static string Xdo(string args)
-        {
-            var p = Process.Start(new ProcessStartInfo("xdotool", args) { UseShellExecute = false, RedirectStandardOutput = true });
-            var o = p.StandardOutput.ReadToEnd();
-            p.WaitForExit();
-            return o.Trim();
-        }
-
-        void Key(string window, string key)
+        string Window(string name)
         {
             string w = null;
-            Until(() => (w = Xdo("search --onlyvisible --name \"^" + window + "$\"").Split('\n')[0]) != "", "window '" + window + "'");
-            Xdo("key --window " + w + " " + key);
+            Until(() => (w = ServerProcess.Xdotool("search --onlyvisible --name \"^" + name + "$\"").Split('\n')[0]) != "", "window '" + name + "'");
+            return w;
         }
+
+        void Key(string window, string key) => ServerProcess.Xdotool("key --window " + Window(window) + " " + key);
 
         void Ended() => Until(() => !Pids(App).Any(), "the updater to end");
 
@@ -199,9 +189,7 @@ namespace Backend.Tests
             Start(_url + "info.xml");
 
             Until(() => Asked("/files/a.txt") == 1, "the download");
-            string w = null;
-            Until(() => (w = Xdo("search --onlyvisible --name \"^Cancel$\"")) != "", "the Cancel button");
-            Xdo("mousemove --window " + w.Split('\n')[0] + " 5 5 click 1");
+            ServerProcess.Xdotool("mousemove --window " + Window("Cancel") + " 5 5 click 1");
             Key("Confirm", "Return");
             Ended();
             Assert.False(File.Exists(Path.Combine(App, "a.txt")));
