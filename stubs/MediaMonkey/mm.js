@@ -150,6 +150,7 @@ var window = globalThis;
     var songList = tracklistOf('SELECT ID FROM Songs ORDER BY ID'), cur = null, pos = -1, playing = false, paused = false, at = 0, since = 0;
     var settings = { volume: 1, panning: 0, mute: false, shufflePlaylist: false, repeatPlaylist: false, repeatOne: false, stopAfterCurrentTrack: false };
     function changed(state) { fire(player, 'playbackState', state); }
+    function reset() { cur = null; pos = -1; playing = paused = false; at = 0; }
     function position() { return playing && !paused ? at + Date.now() - since : at; }
     function select(i, play) {
         cur = songList._items[i] || null; pos = cur ? i : -1; at = 0; since = Date.now();
@@ -192,7 +193,7 @@ var window = globalThis;
         },
         setPlaylistPosAsync: function (i) { return later(function () { select(i, playing); }); },
         clearPlaylistAsync: function () {
-            return later(function () { songList.clear(); cur = null; pos = -1; playing = paused = false; at = 0; changed('stop'); });
+            return later(function () { songList.clear(); reset(); changed('stop'); });
         },
         getCurrentTrack: function () { return cur; },
         getSongList: function () { return songList; },
@@ -201,7 +202,7 @@ var window = globalThis;
             return later(function () {
                 var items = tracklist._items.slice();
                 if (opts.shuffle) items.sort(function () { return Math.random() - 0.5; });
-                if (opts.withClear) { songList._items = []; cur = null; pos = -1; playing = paused = false; at = 0; }
+                if (opts.withClear) { songList._items = []; reset(); }
                 var start = opts.afterCurrent && !opts.withClear ? player.playlistPos + 1 : songList.count;
                 songList._items.splice.apply(songList._items, [start, 0].concat(items));
                 fire(songList, 'change');

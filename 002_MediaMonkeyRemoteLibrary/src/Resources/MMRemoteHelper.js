@@ -90,12 +90,16 @@ window.mmrHelper=null;
         return (position === 'next' ? 'Queued ' + plural(n, 'track') + ' to play next.' : 'Added ' + plural(n, 'track') + ' to the end.');
     }
 
+    async function addToPlaylist(pl, list) {
+        await pl.addTracksAsync(list);
+        return 'Added ' + plural(list.count, 'track') + " to playlist '" + pl.name + "'.";
+    }
+
     async function newPlaylist(name, list) {
         var pl = app.playlists.root.newPlaylist();
         pl.name = name || 'New playlist';
         await pl.commitAsync();
-        await pl.addTracksAsync(list);
-        return 'Added ' + plural(list.count, 'track') + " to playlist '" + pl.name + "'.";
+        return addToPlaylist(pl, list);
     }
 
     function nowPlaying() { return loaded(app.player.getSongList()); }
@@ -319,9 +323,7 @@ window.mmrHelper=null;
             addToExistingByQueriesAsync: async function (playlistId, queries) {
                 var pl = await playlistById(playlistId);
                 if (!pl) return 'Playlist not found.';
-                var list = await tracksFromQueries(queries);
-                await pl.addTracksAsync(list);
-                return 'Added ' + plural(list.count, 'track') + " to playlist '" + pl.name + "'.";
+                return addToPlaylist(pl, await tracksFromQueries(queries));
             }
         }
     };
