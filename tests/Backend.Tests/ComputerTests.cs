@@ -76,9 +76,7 @@ namespace Backend.Tests
         public void SystemVolumeIsSetAndReadBack()
         {
             var home = ServerProcess.HomeWithClients(("listener", new JObject { ["Read"] = true, ["MediaControls"] = true }));
-            var (mm, server) = MediaMonkeyProcess.StartWithServer(home: home);
-            using (mm)
-            using (server)
+            MediaMonkeyProcess.WithServer(server =>
             {
                 Assert.Equal(0, ServerTests.Status(server.Send(Commands.SystemVolume, 37)));
                 Assert.Equal(37, server.Send(Commands.GetStatus)["ns"].Value<int>("sv"));
@@ -91,7 +89,7 @@ namespace Backend.Tests
                 server.ClientId = "listener";
                 Assert.Equal((int)NetworkStatus.InvalidElevation, ServerTests.Status(server.Send(Commands.SystemVolume, 80)));
                 Assert.Equal(37, server.Send(Commands.GetStatus)["ns"].Value<int>("sv"));
-            }
+            }, home: home);
         }
 
         [Fact]
@@ -113,9 +111,7 @@ namespace Backend.Tests
         public void SleepTimerRunsItsCommandAtTheTime()
         {
             var home = ServerProcess.HomeWithClients(("timer", new JObject { ["Read"] = true, ["SetSleepTimer"] = true }));
-            var (mm, server) = MediaMonkeyProcess.StartWithServer(home: home);
-            using (mm)
-            using (server)
+            MediaMonkeyProcess.WithServer(server =>
             {
                 Func<int, int, Commands, JObject> set = (hour, minute, command) => server.Request(new JObject
                 {
@@ -149,7 +145,7 @@ namespace Backend.Tests
                 Assert.Null(after["st"]);
                 Assert.Null(after["p"]);
                 Assert.Equal(new[] { "SetSuspendState(0, 0, 0)" }, Log(server));
-            }
+            }, home: home);
         }
     }
 }

@@ -18,16 +18,6 @@ namespace Backend.Tests
     /// </summary>
     public class LibraryTests
     {
-        private static void WithServer(Action<ServerProcess> test, JObject settings = null)
-        {
-            var (mm, server) = MediaMonkeyProcess.StartWithServer(settings);
-            using (mm)
-            using (server)
-            {
-                test(server);
-            }
-        }
-
         private static JObject Contents(ServerProcess s, DataType type, string id, int count = 0, int start = 0, JObject additional = null)
         {
             var j = new JObject { ["type"] = (int)type, ["id"] = id, ["count"] = count, ["start"] = start };
@@ -46,7 +36,7 @@ namespace Backend.Tests
         [Fact]
         public void ListsTheRootNodesWithTheirCounts()
         {
-            WithServer(s =>
+            MediaMonkeyProcess.WithServer(s =>
             {
                 var root = s.Send(Commands.GetRootLibraryNodes);
                 Assert.Equal(new[] { "All tracks", "Genres", "Albums", "Album artists", "Artists", "Years", "Ratings", "Classifications",
@@ -61,7 +51,7 @@ namespace Backend.Tests
         [Fact]
         public void BrowsesGenresDownToTracks()
         {
-            WithServer(s =>
+            MediaMonkeyProcess.WithServer(s =>
             {
                 var genres = Contents(s, DataType.Genre, "-1");
                 Assert.Equal(new[] { "Electronic", "Folk", "Jazz", "Rock" }, Values(genres));
@@ -88,7 +78,7 @@ namespace Backend.Tests
         [Fact]
         public void BrowsesTracksAlbumsArtistsAndYears()
         {
-            WithServer(s =>
+            MediaMonkeyProcess.WithServer(s =>
             {
                 var tracks = Contents(s, DataType.AllTracks, "-1", 3, 2);
                 Assert.Equal(new[] { "Blue Room", "Cabin Song", "Empty Motel" }, Values(tracks));
@@ -125,7 +115,7 @@ namespace Backend.Tests
         [Fact]
         public void BrowsesRatingsAndClassifications()
         {
-            WithServer(s =>
+            MediaMonkeyProcess.WithServer(s =>
             {
                 var ratings = Contents(s, DataType.Rating, "-1");
                 Assert.Equal(12, ratings.Value<int>("count"));
@@ -157,7 +147,7 @@ namespace Backend.Tests
         [Fact]
         public void BrowsesPlaylistsAndFoldersAndPlaysAPlaylist()
         {
-            WithServer(s =>
+            MediaMonkeyProcess.WithServer(s =>
             {
                 var root = Contents(s, DataType.Playlist, "-1");
                 Assert.Equal(new[] { "Favourites", "Recently Added", "Road Trip" }, Values(root));
@@ -192,7 +182,7 @@ namespace Backend.Tests
         [Fact]
         public void SearchesByTextAndTags()
         {
-            WithServer(s =>
+            MediaMonkeyProcess.WithServer(s =>
             {
                 Assert.Equal(new[] { "Headlights", "Lighthouse" }, Values(Search(s, SearchType.Tracks, new JObject { ["title"] = "light" })).OrderBy(t => t));
                 var rated = Search(s, SearchType.Tracks, new JObject { ["ratingLarger"] = "90" });
@@ -225,7 +215,7 @@ namespace Backend.Tests
         [Fact]
         public void ListsPlaylistsListsAndTrackDetails()
         {
-            WithServer(s =>
+            MediaMonkeyProcess.WithServer(s =>
             {
                 var playlists = s.Send(Commands.GetPlaylists);
                 Assert.Equal(new[] { "Favourites", "Morning Drive", "Night Drive" }, Values(playlists));
@@ -251,7 +241,7 @@ namespace Backend.Tests
         [Fact]
         public void SetsRatingsOfTheGivenAndThePlayingTrack()
         {
-            WithServer(s =>
+            MediaMonkeyProcess.WithServer(s =>
             {
                 string Rating(int id) => s.Send(Commands.GetTrackDetails, id)["d"].First(r => r.Value<string>(0) == "rating").Value<string>(2);
                 s.Send(Commands.SetRating, 30, 2);
@@ -269,7 +259,7 @@ namespace Backend.Tests
         [Fact]
         public void SendsLyrics()
         {
-            WithServer(s =>
+            MediaMonkeyProcess.WithServer(s =>
             {
                 Assert.Equal("Headlights on the open road\nNothing here but you and me", s.Send(Commands.GetLyrics, 1).Value<string>("d"));
                 Assert.Equal("", s.Send(Commands.GetLyrics, 2).Value<string>("d"));
@@ -279,7 +269,7 @@ namespace Backend.Tests
         [Fact]
         public void SendsAlbumArtByHash()
         {
-            WithServer(s =>
+            MediaMonkeyProcess.WithServer(s =>
             {
                 var albums = Contents(s, DataType.Album, "-1")["d"];
                 var hash = albums.First(n => n.Value<string>("Title") == "Night Roads (1999)").Value<string>("ArtHash");
@@ -313,7 +303,7 @@ namespace Backend.Tests
         {
             var home = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "mmr-" + Guid.NewGuid().ToString("N"))).FullName;
             var configHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-            WithServer(s =>
+            MediaMonkeyProcess.WithServer(s =>
             {
                 Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
                 var mmrs = MMRS.Instance ?? new MMRS();

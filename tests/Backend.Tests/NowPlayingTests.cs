@@ -50,9 +50,7 @@ namespace Backend.Tests
                 (DataType.Year, "1975", new[] { 13, 14 }), (DataType.Rating, "101", new[] { 7, 3 }), (DataType.Mood, "Calm", new[] { 11, 7, 8, 14, 4 }),
                 (DataType.Playlist, "4", new[] { 1, 2, 10 }), (DataType.Folder, "2", new[] { 4, 5, 6, 1, 2, 3 }), (DataType.AllTracks, "-1", AllTracks)
             };
-            var (mm, server) = MediaMonkeyProcess.StartWithServer();
-            using (mm)
-            using (server)
+            MediaMonkeyProcess.WithServer(server =>
             {
                 foreach (var (type, id, songs) in cases)
                 {
@@ -66,15 +64,13 @@ namespace Backend.Tests
                 var shuffled = NowPlaying(server);
                 Assert.NotEqual(AllTracks, shuffled);
                 Assert.Equal(AllTracks.OrderBy(i => i), shuffled.OrderBy(i => i));
-            }
+            });
         }
 
         [Fact]
         public void QueuesLibraryNodesNextAndLast()
         {
-            var (mm, server) = MediaMonkeyProcess.StartWithServer();
-            using (mm)
-            using (server)
+            MediaMonkeyProcess.WithServer(server =>
             {
                 Run(server, Commands.PlayLibraryNode, null, (int)DataType.Song, "7");
                 Run(server, Commands.Stop, null);
@@ -82,15 +78,13 @@ namespace Backend.Tests
                 Assert.Equal("Added 3 tracks to the end.", Message(Run(server, Commands.PlayLibraryNodeLast, null, (int)DataType.Playlist, "4")));
                 Assert.Equal(new[] { 7, 4, 5, 6, 1, 2, 10 }, NowPlaying(server));
                 Assert.Null(server.Send(Commands.GetStatus)["ns"]["p"]);
-            }
+            });
         }
 
         [Fact]
         public void PlaysANowPlayingEntryByIndex()
         {
-            var (mm, server) = MediaMonkeyProcess.StartWithServer();
-            using (mm)
-            using (server)
+            MediaMonkeyProcess.WithServer(server =>
             {
                 Assert.Equal("Playing 'The Long Way Home'.", Message(Run(server, Commands.PlayLibraryNode, null, (int)DataType.NowPlaying, "-1", 2)));
                 var status = (JObject)server.Send(Commands.GetStatus)["ns"];
@@ -99,15 +93,13 @@ namespace Backend.Tests
                 Assert.Equal("Queued 'Headlights' to play next.", Message(Run(server, Commands.PlayLibraryNodeNext, null, (int)DataType.NowPlaying, "-1", 0)));
                 Assert.Equal("Added 'Old Pine Reel' to the end.", Message(Run(server, Commands.PlayLibraryNodeLast, null, (int)DataType.NowPlaying, "-1", 15)));
                 Assert.Equal(new[] { 1, 2, 3, 1, 4, 5, 6, 7, 8, 9, 10, 11, 12, 13, 14, 15, 15 }, NowPlaying(server));
-            }
+            });
         }
 
         [Fact]
         public void PlaysASelectionOfNodes()
         {
-            var (mm, server) = MediaMonkeyProcess.StartWithServer();
-            using (mm)
-            using (server)
+            MediaMonkeyProcess.WithServer(server =>
             {
                 var albums = Node(DataType.Album, "-1");
                 Assert.Equal("Playing 4 tracks.", Message(Run(server, Commands.PlayLibraryNodes,
@@ -124,15 +116,13 @@ namespace Backend.Tests
                 Assert.Equal(new[] { 13, 7, 8, 9, 13, 14, 15, 14, 15, 1, 10, 7, 8 }, NowPlaying(server));
 
                 Assert.Equal("Nothing to play.", Message(Run(server, Commands.PlayLibraryNodes, Selection(albums))));
-            }
+            });
         }
 
         [Fact]
         public void PlaysTheParentFromTheChosenNode()
         {
-            var (mm, server) = MediaMonkeyProcess.StartWithServer();
-            using (mm)
-            using (server)
+            MediaMonkeyProcess.WithServer(server =>
             {
                 var json = new JObject { ["parent"] = Node(DataType.Album, "1"), ["start"] = Node(DataType.Song, "2", 1) };
                 Assert.Equal("Playing 3 tracks.", Message(Run(server, Commands.AddParentStartPlayingThis, json)));
@@ -141,15 +131,13 @@ namespace Backend.Tests
                 Assert.Equal(2, status.Value<int>("cid"));
                 Assert.Equal(1, status.Value<int>("i"));
                 Assert.Equal(1, status.Value<int>("p"));
-            }
+            });
         }
 
         [Fact]
         public void GetsDetailsOfNowPlayingEntries()
         {
-            var (mm, server) = MediaMonkeyProcess.StartWithServer();
-            using (mm)
-            using (server)
+            MediaMonkeyProcess.WithServer(server =>
             {
                 var range = Run(server, Commands.GetMultipleSongDetails, null, 1, 2)["d"];
                 Assert.Equal(new[] { "Empty Motel", "The Long Way Home" }, range.Select(n => n.Value<string>("Title")));
@@ -162,15 +150,13 @@ namespace Backend.Tests
                 var byIndex = Run(server, Commands.GetMultipleSongDetailsByIndex, null, "14,0")["d"];
                 Assert.Equal(new[] { 15, 1 }, Ids(byIndex));
                 Assert.Equal(new[] { 14, 0 }, byIndex.Select(n => n.Value<int>("Index")));
-            }
+            });
         }
 
         [Fact]
         public void EditsTheNowPlayingList()
         {
-            var (mm, server) = MediaMonkeyProcess.StartWithServer();
-            using (mm)
-            using (server)
+            MediaMonkeyProcess.WithServer(server =>
             {
                 long hash = -1;
                 void Changes(JObject reply, params int[] list)
@@ -200,16 +186,14 @@ namespace Backend.Tests
                 Assert.Equal("Playlist cleared.", Message(cleared));
                 Changes(cleared);
                 Assert.Empty(NowPlaying(server));
-            }
+            });
         }
 
         [Fact]
         public void SavesTheListAsAPlaylist()
         {
             var home = ServerProcess.HomeWithClients(("editor", new JObject { ["Read"] = true, ["ModifyLibrary"] = true }));
-            var (mm, server) = MediaMonkeyProcess.StartWithServer(home: home);
-            using (mm)
-            using (server)
+            MediaMonkeyProcess.WithServer(server =>
             {
                 Assert.Equal((int)NetworkStatus.InvalidElevation, Run(server, Commands.SavePlaylist, null, "Mine").Value<int>("s"));
                 server.ClientId = "editor";
@@ -218,15 +202,13 @@ namespace Backend.Tests
 
                 var mine = Playlist(server, "-1").Single(n => n.Value<string>("Title") == "Mine");
                 Assert.Equal(Enumerable.Range(1, 15), Ids(Playlist(server, mine.Value<string>("ID"))));
-            }
+            }, home: home);
         }
 
         [Fact]
         public void AddsToPlaylists()
         {
-            var (mm, server) = MediaMonkeyProcess.StartWithServer();
-            using (mm)
-            using (server)
+            MediaMonkeyProcess.WithServer(server =>
             {
                 var toFavourites = new JObject { ["pId"] = 1, ["nodes"] = new JArray(Loaded(DataType.Album, "5")) };
                 Assert.Equal("Added 3 tracks to playlist 'Favourites'.", Message(Run(server, Commands.AddToPlaylist, toFavourites)));
@@ -236,7 +218,7 @@ namespace Backend.Tests
                 Assert.Equal("Added 2 tracks to playlist 'Fresh'.", Message(Run(server, Commands.AddToPlaylist, toNew)));
                 var fresh = Playlist(server, "-1").Single(n => n.Value<string>("Title") == "Fresh");
                 Assert.Equal(new[] { 5, 2 }, Ids(Playlist(server, fresh.Value<string>("ID"))));
-            }
+            });
         }
     }
 }

@@ -51,9 +51,7 @@ namespace Backend.Tests
         [Fact]
         public void PlaybackCommandsDriveThePlayer()
         {
-            var (mm, server) = MediaMonkeyProcess.StartWithServer();
-            using (mm)
-            using (server)
+            MediaMonkeyProcess.WithServer(server =>
             {
                 // Pause and Play read the state that the helper's listeners keep, with no status asked in between.
                 Run(server, Commands.Play, null);
@@ -78,15 +76,13 @@ namespace Backend.Tests
                 var toggledBack = Status(server, Commands.ToggleShuffle);
                 Assert.Null(toggledBack["s"]);
                 Assert.Equal(1, toggledBack.Value<int>("cp"));
-            }
+            });
         }
 
         [Fact]
         public void SeeksWithinTheTrack()
         {
-            var (mm, server) = MediaMonkeyProcess.StartWithServer();
-            using (mm)
-            using (server)
+            MediaMonkeyProcess.WithServer(server =>
             {
                 // "Headlights" is 214000 ms long; paused, the position stays where a seek puts it.
                 Run(server, Commands.Play, null);
@@ -96,20 +92,18 @@ namespace Backend.Tests
                 Assert.Equal(0, Status(server, Commands.Playback, "m", 90000).Value<int>("pMs"));
                 Assert.Equal(5000, Status(server, Commands.Playback, "p", 5000).Value<int>("pMs"));
                 Assert.Equal(53500, Status(server, Commands.Playback, 25).Value<int>("pMs"));
-            }
+            });
         }
 
         [Fact]
         public void SetsVolumeAndBalance()
         {
-            var (mm, server) = MediaMonkeyProcess.StartWithServer();
-            using (mm)
-            using (server)
+            MediaMonkeyProcess.WithServer(server =>
             {
                 Assert.Equal(40, Status(server, Commands.MMVolume, 40).Value<int>("v"));
                 Assert.Equal(150, Status(server, Commands.SetBalance, 150).Value<int>("b"));
                 Assert.Equal(0, Status(server, Commands.SetBalance, 0).Value<int>("b"));
-            }
+            });
         }
 
         [Fact]

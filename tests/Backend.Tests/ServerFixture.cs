@@ -188,22 +188,14 @@ namespace Backend.Tests
             Process = ServerProcess.StartListening(new ProcessStartInfo(Executable), 9222);
         }
 
-        /// <summary>Starts the stand-in and a server, and waits until the server is connected to it.</summary>
-        public static (MediaMonkeyProcess, ServerProcess) StartWithServer(JObject settings = null, string home = null)
+        /// <summary>Runs the test with the stand-in and a server that is connected to it, and ends both.</summary>
+        public static void WithServer(Action<ServerProcess> test, JObject settings = null, string home = null)
         {
-            var mm = new MediaMonkeyProcess();
-            ServerProcess server = null;
-            try
+            using (new MediaMonkeyProcess())
+            using (var server = new ServerProcess(settings, home))
             {
-                server = new ServerProcess(settings, home);
                 ServerProcess.WaitFor(() => server.Send(MediaMonkey_Remote_Library.Communication.Commands.GetStatus).Value<int>("s") == 0, 60);
-                return (mm, server);
-            }
-            catch (Exception)
-            {
-                server?.Dispose();
-                mm.Dispose();
-                throw;
+                test(server);
             }
         }
 
