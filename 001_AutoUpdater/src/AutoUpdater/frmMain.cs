@@ -168,7 +168,7 @@ namespace AutoUpdater
                 var current = 0;
                 foreach (var file in _update.Files)
                 {
-                    SetDownloadStatus(current++);
+                    SetDownloadStatus(++current);
                     var target = CombineWithin(UpdateDir, file);
                     Log("Downloading: '" + _update.FileLocation + file + "' to '" + target +
                         "' (file: '" + file + "')");
@@ -182,7 +182,7 @@ namespace AutoUpdater
                 //move the files
                 foreach (var file in _update.Files)
                 {
-                    SetInstallStatus(current++);
+                    SetInstallStatus(++current);
 
                     var dest = GetDestionationPath(file);
                     // Slightly safer to kill any existing file with an API call than to call File.Exists and risk a race condition.
@@ -292,6 +292,7 @@ namespace AutoUpdater
                 Invoke(new MethodInvoker(SetProgressBarStatus));
             else
             {
+                prgStatus.Style = ProgressBarStyle.Continuous;
                 prgStatus.Value = 0;
                 prgStatus.Maximum = _update.Files.Count();
             }
