@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using MediaMonkey_Remote_Library;
 using MediaMonkey_Remote_Library.Communication;
 using MediaMonkey_Remote_Library.Communication.Network;
 using MediaMonkey_Remote_Library.MediaMonkey;
@@ -104,6 +105,28 @@ namespace Backend.Tests
             finally
             {
                 endpoint.Mute = false;
+            }
+        }
+
+        [Fact]
+        public void SleepTimerShutsDownWhenThePlayerCantPause()
+        {
+            var home = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "mmr-" + Guid.NewGuid().ToString("N"))).FullName;
+            var log = Path.Combine(home, "win32.log");
+            var saved = new[] { "XDG_CONFIG_HOME", "PATH", "WIN32_STUB_LOG" }.ToDictionary(v => v, Environment.GetEnvironmentVariable);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
+            Environment.SetEnvironmentVariable("PATH", ServerProcess.Win32 + ":" + saved["PATH"]);
+            Environment.SetEnvironmentVariable("WIN32_STUB_LOG", log);
+            try
+            {
+                if (MMRS.Instance == null) new MMRS();
+                new SleepTimer { Command = Commands.ComputerShutDown }.PerformAction().Wait();
+                ServerProcess.WaitFor(() => File.Exists(log), 10);
+                Assert.Equal(new[] { "shutdown.exe /s /t 0" }, File.ReadAllLines(log));
+            }
+            finally
+            {
+                foreach (var v in saved) Environment.SetEnvironmentVariable(v.Key, v.Value);
             }
         }
 

@@ -189,6 +189,7 @@ namespace Backend.Tests
                 Assert.Equal(new[] { "Blue Room", "The Long Way Home" }, Values(rated));
                 Assert.Equal(2, rated.Value<int>("count"));
                 Assert.Equal(new[] { "Blue Room Sessions (2011)" }, Values(Search(s, SearchType.Albums, new JObject { ["album"] = "room" })));
+                Assert.Equal(new[] { "Blue Room", "Autumn Stairs", "Quiet Coffee" }, Values(Search(s, SearchType.Tracks, new JObject { ["albumartist"] = "mira" })));
                 var artists = Search(s, SearchType.Artists, new JObject { ["artist"] = "the" });
                 Assert.Equal(new[] { "The Quiet Hours" }, Values(artists));
                 Assert.Equal(1, artists.Value<int>("count"));
@@ -236,6 +237,17 @@ namespace Backend.Tests
                 Assert.Equal("/Music/Rock/Night Roads/01 Headlights.mp3", details["path"]);
                 Assert.False(details.ContainsKey("id"));
             });
+        }
+
+        [Fact]
+        public void ReadsALibraryWithoutYearsAndAFileOver2GiB()
+        {
+            MediaMonkeyProcess.WithServer(s =>
+            {
+                Assert.Equal("", s.Send(Commands.GetRootLibraryNodes)["d"].Single(n => n.Value<string>("Title") == "Years").Value<string>("Artist"));
+                var details = s.Send(Commands.GetTrackDetails, 1)["d"].ToDictionary(r => r.Value<string>(0), r => r.Value<string>(2));
+                Assert.Equal((3000000000 / (1024.0 * 1024.0)).ToString("n2") + " MB", details["fileLength"]);
+            }, changes: "UPDATE Songs SET Year = -1; UPDATE Songs SET FileLength = 3000000000 WHERE ID = 1;");
         }
 
         [Fact]

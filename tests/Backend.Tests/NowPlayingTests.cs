@@ -48,7 +48,8 @@ namespace Backend.Tests
                 (DataType.AlbumArtist, "2", new[] { 7, 8, 9 }), (DataType.GenreArtist, "2;2", new[] { 7, 8, 9 }),
                 (DataType.GenreArtistAlbum, "3;3;4", new[] { 10, 11, 12 }), (DataType.ArtistAlbum, "1;2", new[] { 4, 5, 6 }),
                 (DataType.Year, "1975", new[] { 13, 14 }), (DataType.Rating, "101", new[] { 7, 3 }), (DataType.Mood, "Calm", new[] { 11, 7, 8, 14, 4 }),
-                (DataType.Playlist, "4", new[] { 1, 2, 10 }), (DataType.Folder, "2", new[] { 4, 5, 6, 1, 2, 3 }), (DataType.AllTracks, "-1", AllTracks)
+                (DataType.Playlist, "4", new[] { 1, 2, 10 }), (DataType.Folder, "2", new[] { 4, 5, 6, 1, 2, 3 }), (DataType.AllTracks, "-1", AllTracks),
+                (DataType.ArtistAlbum, "2;4", new[] { 11 }), (DataType.Folder, "-1", new[] { 10, 12, 11, 7, 8, 9, 13, 14, 15, 4, 5, 6, 1, 2, 3 })
             };
             MediaMonkeyProcess.WithServer(server =>
             {
@@ -64,6 +65,10 @@ namespace Backend.Tests
                 var shuffled = NowPlaying(server);
                 Assert.NotEqual(AllTracks, shuffled);
                 Assert.Equal(AllTracks.OrderBy(i => i), shuffled.OrderBy(i => i));
+
+                // An id that is no number is only a value that matches nothing.
+                Assert.Equal("Nothing to play.", Message(Run(server, Commands.PlayLibraryNode, null, (int)DataType.Genre, "x")));
+                Assert.Equal(shuffled, NowPlaying(server));
             });
         }
 
@@ -114,6 +119,8 @@ namespace Backend.Tests
                 Assert.Equal("Added 2 tracks to the end.", Message(Run(server, Commands.PlayLibraryNodesLast,
                     Selection(Node(DataType.NowPlaying, "-1"), Unloaded(1), Unloaded(2)))));
                 Assert.Equal(new[] { 13, 7, 8, 9, 13, 14, 15, 14, 15, 1, 10, 7, 8 }, NowPlaying(server));
+                Assert.Equal("Added 1 track to the end.", Message(Run(server, Commands.PlayLibraryNodesLast,
+                    Selection(Node(DataType.NowPlaying, "-1"), Loaded(DataType.Song, "x"), Loaded(DataType.Song, "3")))));
 
                 Assert.Equal("Nothing to play.", Message(Run(server, Commands.PlayLibraryNodes, Selection(albums))));
             });
@@ -208,9 +215,12 @@ namespace Backend.Tests
         [Fact]
         public void AddsToPlaylists()
         {
+            var home = ServerProcess.HomeWithClients(("editor", new JObject { ["Read"] = true, ["ModifyLibrary"] = true }));
             MediaMonkeyProcess.WithServer(server =>
             {
                 var toFavourites = new JObject { ["pId"] = 1, ["nodes"] = new JArray(Loaded(DataType.Album, "5")) };
+                Assert.Equal((int)NetworkStatus.InvalidElevation, Run(server, Commands.AddToPlaylist, toFavourites).Value<int>("s"));
+                server.ClientId = "editor";
                 Assert.Equal("Added 3 tracks to playlist 'Favourites'.", Message(Run(server, Commands.AddToPlaylist, toFavourites)));
                 Assert.Equal(new[] { 3, 7, 11, 4, 13, 14, 15 }, Ids(Playlist(server, "1")));
 
@@ -218,7 +228,7 @@ namespace Backend.Tests
                 Assert.Equal("Added 2 tracks to playlist 'Fresh'.", Message(Run(server, Commands.AddToPlaylist, toNew)));
                 var fresh = Playlist(server, "-1").Single(n => n.Value<string>("Title") == "Fresh");
                 Assert.Equal(new[] { 5, 2 }, Ids(Playlist(server, fresh.Value<string>("ID"))));
-            });
+            }, home: home);
         }
     }
 }

@@ -2,6 +2,9 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
 using MediaMonkey_Remote_Library.Communication;
 using MediaMonkey_Remote_Library.Communication.Network;
 using Newtonsoft.Json.Linq;
@@ -93,6 +96,36 @@ namespace Backend.Tests
                 Assert.Equal(5000, Status(server, Commands.Playback, "p", 5000).Value<int>("pMs"));
                 Assert.Equal(53500, Status(server, Commands.Playback, 25).Value<int>("pMs"));
             });
+        }
+
+        [Fact]
+        public void ACommandWaitsUntilTheOneBeforeItEnds()
+        {
+            using (var mm = new MediaMonkeyProcess())
+            using (var server = new ServerProcess())
+            {
+                ServerProcess.WaitFor(() => server.Send(Commands.GetStatus).Value<int>("s") == 0, 60);
+                // A player that stops answering holds up Play, and the next client's command waits behind it.
+                Process.Start("kill", "-STOP " + mm.Process.Id).WaitForExit();
+                try
+                {
+                    var play = Task.Run(() => Run(server, Commands.Play, null));
+                    Thread.Sleep(1000);
+                    var version = Task.Run(() =>
+                    {
+                        using (var tcp = new TcpClient("127.0.0.1", server.Port))
+                            return JObject.Parse(ServerProcess.Exchange(tcp.GetStream(), "{\"c\":15,\"cv\":100}"));
+                    });
+                    Assert.False(version.Wait(3000));
+                    Process.Start("kill", "-CONT " + mm.Process.Id).WaitForExit();
+                    Assert.Equal(0, play.Result.Value<int>("s"));
+                    Assert.Equal("100", version.Result.Value<string>("d"));
+                }
+                finally
+                {
+                    Process.Start("kill", "-CONT " + mm.Process.Id).WaitForExit();
+                }
+            }
         }
 
         [Fact]

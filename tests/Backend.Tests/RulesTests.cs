@@ -27,6 +27,9 @@ namespace Backend.Tests
             Assert.False(CommandHelper.CanExecute(client, Request(Commands.PlayLibraryNodeNext)));
             Assert.False(CommandHelper.CanExecute(client, Request(Commands.Play)));
             Assert.False(CommandHelper.CanExecute(client, Request(Commands.ComputerScreenOff)));
+            Assert.False(CommandHelper.CanExecute(client, Request(Commands.RandomizeNowPlaying)));
+            Assert.False(CommandHelper.CanExecute(client, Request(Commands.AddParentStartPlayingThis)));
+            Assert.False(CommandHelper.CanExecute(client, Request(Commands.AddToPlaylist)));
             Assert.True(CommandHelper.CanExecute(client, Request(Commands.GetLibraryContents)));
 
             client.Permissions.Read = false;

@@ -98,7 +98,12 @@ namespace Backend.Tests
         public string SendRaw(string line)
         {
             if (_tcp == null || !_tcp.Connected) _tcp = new TcpClient("127.0.0.1", Port) { ReceiveTimeout = 70000 };
-            var stream = _tcp.GetStream();
+            return Exchange(_tcp.GetStream(), line);
+        }
+
+        /// <summary>Sends one line on the stream and returns the reply without its &lt;EOF&gt;.</summary>
+        public static string Exchange(NetworkStream stream, string line)
+        {
             var bytes = Encoding.UTF8.GetBytes(line + "\n");
             stream.Write(bytes, 0, bytes.Length);
             var sb = new StringBuilder();
@@ -176,22 +181,29 @@ namespace Backend.Tests
 
     /// <summary>
     /// The MediaMonkey stand-in (stubs/MediaMonkey, built with the solution) on 127.0.0.1:9222,
-    /// with a fresh copy of its sample library in memory.
+    /// with a fresh copy of its sample library in memory, changed by the given SQL.
     /// </summary>
     public sealed class MediaMonkeyProcess : IDisposable
     {
         public static readonly string Executable = Path.Combine(ServerProcess.Root, "stubs", "MediaMonkey", "bin", "Debug", "net10.0", "MediaMonkey");
         public Process Process { get; }
 
-        public MediaMonkeyProcess()
+        public MediaMonkeyProcess(string changes = null)
         {
-            Process = ServerProcess.StartListening(new ProcessStartInfo(Executable), 9222);
+            var args = "";
+            if (changes != null)
+            {
+                var seed = Path.GetTempFileName();
+                File.WriteAllText(seed, File.ReadAllText(Path.Combine(Path.GetDirectoryName(Executable), "sample-library.sql")) + changes);
+                args = ServerProcess.Quote(seed);
+            }
+            Process = ServerProcess.StartListening(new ProcessStartInfo(Executable, args), 9222);
         }
 
         /// <summary>Runs the test with the stand-in and a server that is connected to it, and ends both.</summary>
-        public static void WithServer(Action<ServerProcess> test, JObject settings = null, string home = null)
+        public static void WithServer(Action<ServerProcess> test, JObject settings = null, string home = null, string changes = null)
         {
-            using (new MediaMonkeyProcess())
+            using (new MediaMonkeyProcess(changes))
             using (var server = new ServerProcess(settings, home))
             {
                 ServerProcess.WaitFor(() => server.Send(MediaMonkey_Remote_Library.Communication.Commands.GetStatus).Value<int>("s") == 0, 60);

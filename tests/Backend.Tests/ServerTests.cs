@@ -37,6 +37,13 @@ namespace Backend.Tests
                 Assert.Equal(server.Port.ToString(), connection[0]);
                 Assert.Equal(uid, connection[4]);
                 Assert.Equal("", server.Send(Commands.GetMacAddress).Value<string>("d"));
+
+                // The connections of clients that leave are closed, not kept waiting (CLOSE_WAIT, "08").
+                for (var i = 0; i < 3; i++)
+                    using (var tcp = new TcpClient("127.0.0.1", server.Port))
+                        Assert.Contains("\"d\":\"100\"", ServerProcess.Exchange(tcp.GetStream(), "{\"c\":15,\"cv\":100}"));
+                ServerProcess.WaitFor(() => !File.ReadAllLines("/proc/net/tcp").Select(l => l.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
+                    .Any(f => f[1].EndsWith(":" + server.Port.ToString("X4")) && f[3] == "08"), 10);
             }
         }
 

@@ -367,7 +367,7 @@ namespace MediaMonkey_Remote_Library.Library
             accept("trackTypeStr", "Track type");
             accept("filename", "File name");
             // Bytes to mebibytes: 5242880 shows as "5.00 MB".
-            accept_func<int>("fileLength", "File size", null, p => (p / (1024.0 * 1024.0)).ToString("n2") + " MB");
+            accept_func<long>("fileLength", "File size", null, p => (p / (1024.0 * 1024.0)).ToString("n2") + " MB");
             accept("fileType", "File type");
             accept("mimeType", "MIME Type");
             accept("path", "Path");
@@ -414,7 +414,7 @@ namespace MediaMonkey_Remote_Library.Library
 
         public Task<LibraryNode[]> GetSongList(IList<string> songIds)
         {
-            return _controller.MM5Conn.Get<LibraryNode[]>("mmrHelper.library.getLibraryNodesBySongIdsAsync(" + Js.ToJs(songIds, false) + ");");
+            return _controller.MM5Conn.Get<LibraryNode[]>("mmrHelper.library.getLibraryNodesBySongIdsAsync(" + Js.ToJs(songIds) + ");");
         }
 
         public Task<string[]> GetListsFromDB()
@@ -446,7 +446,7 @@ namespace MediaMonkey_Remote_Library.Library
             try {
                 // The name is JSON-encoded so quotes in it cannot break the script; null becomes
                 // an empty name.
-                return _controller.MM5Conn.Get<string>("mmrHelper.playlists.addToNewByTrackIdsAsync(" + JsonConvert.SerializeObject(name ?? "") + ", " + Js.ToJs(nodes.Select(p => p.Id), false) + ");");
+                return _controller.MM5Conn.Get<string>("mmrHelper.playlists.addToNewByTrackIdsAsync(" + JsonConvert.SerializeObject(name ?? "") + ", " + Js.ToJs(nodes.Select(p => p.Id)) + ");");
             } catch (Exception e) {
                 logger.Error(e, "Failed to create new playlist: " + name + "; " + nodes.Length);
                 return Task.FromResult("Failed to add to playlist: " + e.Message);

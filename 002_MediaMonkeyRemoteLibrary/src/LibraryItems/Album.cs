@@ -70,7 +70,7 @@ namespace MediaMonkey_Remote_Library.LibraryItems
             {
                 return GetAlbums(Db, "", offset, limit);
             }
-            return Song.GetSongs("IDAlbum=" + DbHelper.EscapeQuery(parentId), offset, limit, $"DiscNumber, CAST(TrackNumber as INTEGER)");
+            return Song.GetSongs("IDAlbum='" + DbHelper.EscapeQuery(parentId) + "'", offset, limit, $"DiscNumber, CAST(TrackNumber as INTEGER)");
         }
 
         public override Task<int> GetItemCount(string parentId, JObject additionalData = null)
@@ -79,12 +79,12 @@ namespace MediaMonkey_Remote_Library.LibraryItems
             {
                 return GetAlbumCount(Db);
             }
-            return Song.GetSongCount(Db, "IDAlbum=" + DbHelper.EscapeQuery(parentId));
+            return Song.GetSongCount(Db, "IDAlbum='" + DbHelper.EscapeQuery(parentId) + "'");
         }
 
         public override Task<string> GetSongQuery(string parentId, JObject additionalData = null)
         {
-            return Task.FromResult(GetSongQueryFromWhere("IDAlbum = " + DbHelper.EscapeQuery(parentId)));
+            return Task.FromResult(GetSongQueryFromWhere("IDAlbum = '" + DbHelper.EscapeQuery(parentId) + "'"));
         }
 
         public static async Task<LibraryNode[]> GetAlbums(MM5Database db, string where, int offset, int limit)

@@ -45,7 +45,7 @@ namespace MediaMonkey_Remote_Library.LibraryItems
             }
 
             return Album.GetAlbums(Db,
-                "ID IN (SELECT IDAlbum FROM ArtistsAlbums WHERE IDArtist = " + DbHelper.EscapeQuery(parentId) + ")",
+                "ID IN (SELECT IDAlbum FROM ArtistsAlbums WHERE IDArtist = '" + DbHelper.EscapeQuery(parentId) + "')",
                 offset, limit);
         }
 
@@ -58,13 +58,13 @@ namespace MediaMonkey_Remote_Library.LibraryItems
             else
             {
                 return Album.GetAlbumCount(Db,
-                    "ID IN (SELECT IDAlbum FROM ArtistsAlbums WHERE IDArtist = " + DbHelper.EscapeQuery(parentId) + ")");
+                    "ID IN (SELECT IDAlbum FROM ArtistsAlbums WHERE IDArtist = '" + DbHelper.EscapeQuery(parentId) + "')");
             }
         }
 
         public override Task<string> GetSongQuery(string parentId, JObject additionalData = null)
         {
-            return Task.FromResult(GetSongQueryFromWhere("Artist = (SELECT Artist FROM Artists WHERE ID = " + DbHelper.EscapeQuery(parentId) + ")"));
+            return Task.FromResult(GetSongQueryFromWhere("Artist = (SELECT Artist FROM Artists WHERE ID = '" + DbHelper.EscapeQuery(parentId) + "')"));
         }
     }
 }

@@ -71,7 +71,7 @@ namespace MediaMonkey_Remote_Library.LibraryItems
         public override Task<string> GetSongQuery(string parentId, JObject additionalData = null)
         {
             return Task.FromResult(
-                "SELECT Songs.* FROM Songs, Artists WHERE Artists.ID = " + DbHelper.EscapeQuery(parentId) + " AND Songs.Artist = Artists.Artist ORDER BY case when Songs.Artist like \"the %\" then trim(substr(Songs.Artist, 4)) else Songs.Artist end, Album, DiscNumber, CAST(TrackNumber as INTEGER)");
+                "SELECT Songs.* FROM Songs, Artists WHERE Artists.ID = '" + DbHelper.EscapeQuery(parentId) + "' AND Songs.Artist = Artists.Artist ORDER BY case when Songs.Artist like \"the %\" then trim(substr(Songs.Artist, 4)) else Songs.Artist end, Album, DiscNumber, CAST(TrackNumber as INTEGER)");
         }
     }
 }

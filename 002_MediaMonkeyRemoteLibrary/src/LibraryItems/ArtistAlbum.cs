@@ -38,13 +38,13 @@ namespace MediaMonkey_Remote_Library.LibraryItems
 
             string id = parts[1];
             return await Db.Query(
-                string.Format("SELECT " + Song.DefaultFields + " FROM Songs WHERE IDAlbum = {1} AND Artist LIKE \"%{0}%\" ORDER BY DiscNumber, CAST(TrackNumber as INTEGER)" + DbHelper.AddExtras(offset, limit), DbHelper.EscapeQuery(artist), DbHelper.EscapeQuery(id)),
+                string.Format("SELECT " + Song.DefaultFields + " FROM Songs WHERE IDAlbum = '{1}' AND Artist LIKE \"%{0}%\" ORDER BY DiscNumber, CAST(TrackNumber as INTEGER)" + DbHelper.AddExtras(offset, limit), DbHelper.EscapeQuery(artist), DbHelper.EscapeQuery(id)),
                 Song.Create);
         }
 
         public static Task<string> GetArtistName(MM5Database db, string artistId)
         {
-            return db.FirstOrDefault("SELECT Artist FROM Artists WHERE ID = " + DbHelper.EscapeQuery(artistId) + " LIMIT 1", p => p.Value<string>(0));
+            return db.FirstOrDefault("SELECT Artist FROM Artists WHERE ID = '" + DbHelper.EscapeQuery(artistId) + "' LIMIT 1", p => p.Value<string>(0));
         }
 
         public async override Task<int> GetItemCount(string parentId, JObject additionalData = null)
@@ -59,7 +59,7 @@ namespace MediaMonkey_Remote_Library.LibraryItems
             }
 
             var id = parts[1];
-            return await Db.Count(string.Format("SELECT COUNT(1) FROM Songs WHERE IDAlbum = {1} AND Artist LIKE \"%{0}%\"", DbHelper.EscapeQuery(artist), DbHelper.EscapeQuery(id)));
+            return await Db.Count(string.Format("SELECT COUNT(1) FROM Songs WHERE IDAlbum = '{1}' AND Artist LIKE \"%{0}%\"", DbHelper.EscapeQuery(artist), DbHelper.EscapeQuery(id)));
         }
 
         public override Task<string> GetSongQuery(string parentId, JObject additionalData = null)
@@ -68,7 +68,7 @@ namespace MediaMonkey_Remote_Library.LibraryItems
             string artistId = parts[0];
             string albumId = parts[1];
             return Task.FromResult(
-                string.Format("SELECT * FROM Songs WHERE IDAlbum = {1} AND Artist = (SELECT Artist FROM Artists WHERE ID = {0}) ORDER BY Album, DiscNumber, CAST(TrackNumber as INTEGER)",
+                string.Format("SELECT * FROM Songs WHERE IDAlbum = '{1}' AND Artist LIKE '%' || (SELECT Artist FROM Artists WHERE ID = '{0}') || '%' ORDER BY Album, DiscNumber, CAST(TrackNumber as INTEGER)",
                     DbHelper.EscapeQuery(artistId), DbHelper.EscapeQuery(albumId)));
         }
     }

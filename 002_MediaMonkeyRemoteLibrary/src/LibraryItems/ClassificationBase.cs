@@ -83,7 +83,7 @@ namespace MediaMonkey_Remote_Library.LibraryItems
 
             // LIKE %value% also matches longer values that contain this one, and values inside
             // multi-value fields.
-            return await Song.GetSongs($"{_cls} LIKE \"%{DbHelper.EscapeQuery(parentId)}%\"", offset, limit, "DiscNumber, CAST(TrackNumber as INTEGER)");
+            return await Song.GetSongs($"{_cls} LIKE '%{DbHelper.EscapeQuery(parentId)}%'", offset, limit, "DiscNumber, CAST(TrackNumber as INTEGER)");
         }
 
         public override Task<int> GetItemCount(string parentId, JObject additionalData = null)
@@ -91,7 +91,7 @@ namespace MediaMonkey_Remote_Library.LibraryItems
             if (parentId == "-1")
                 return Db.Count($"SELECT COUNT(1) FROM Lists WHERE IDListType = {(int)_cls} ORDER BY SortOrder");
 
-            return Song.GetSongCount(Db, $"{_cls} LIKE \"%{DbHelper.EscapeQuery(parentId)}%\"");
+            return Song.GetSongCount(Db, $"{_cls} LIKE '%{DbHelper.EscapeQuery(parentId)}%'");
         }
 
         /// <summary>
@@ -109,7 +109,7 @@ namespace MediaMonkey_Remote_Library.LibraryItems
 
         public override Task<string> GetSongQuery(string parentId, JObject additionalData = null)
         {
-            return Task.FromResult(GetSongQueryFromWhere($"{_cls} LIKE \"%{DbHelper.EscapeQuery(parentId)}%\""));
+            return Task.FromResult(GetSongQueryFromWhere($"{_cls} LIKE '%{DbHelper.EscapeQuery(parentId)}%'"));
         }
     }
 }

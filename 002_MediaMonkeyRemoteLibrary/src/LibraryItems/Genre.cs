@@ -74,7 +74,7 @@ namespace MediaMonkey_Remote_Library.LibraryItems
 
         public override Task<string> GetSongQuery(string parentId, JObject additionalData = null)
         {
-            return Task.FromResult(GetSongQueryFromWhere($"Genre = (SELECT GenreName FROM Genres WHERE IDGenre = {DbHelper.EscapeQuery(parentId)})"));
+            return Task.FromResult(GetSongQueryFromWhere($"Genre = (SELECT GenreName FROM Genres WHERE IDGenre = '{DbHelper.EscapeQuery(parentId)}')"));
         }
     }
 }

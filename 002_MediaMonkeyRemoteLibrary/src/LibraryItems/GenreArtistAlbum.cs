@@ -25,9 +25,9 @@ namespace MediaMonkey_Remote_Library.LibraryItems
         {
             var ids = node.ID.Split(';');
             node.Album = "Tracks: " + (await Db.Count(
-                "SELECT COUNT(1) FROM Songs, GenresSongs, Artists WHERE Songs.IDAlbum = " + DbHelper.EscapeQuery(ids[2]) +
-                " AND GenresSongs.IDSong = Songs.ID AND GenresSongs.IDGenre=" + DbHelper.EscapeQuery(ids[0]) +
-                " AND Artists.ID = " + DbHelper.EscapeQuery(ids[1]) +
+                "SELECT COUNT(1) FROM Songs, GenresSongs, Artists WHERE Songs.IDAlbum = '" + DbHelper.EscapeQuery(ids[2]) + "'" +
+                " AND GenresSongs.IDSong = Songs.ID AND GenresSongs.IDGenre='" + DbHelper.EscapeQuery(ids[0]) + "'" +
+                " AND Artists.ID = '" + DbHelper.EscapeQuery(ids[1]) + "'" +
                 " AND Songs.AlbumArtist = Artists.Artist")).ToString();
         }
 
@@ -41,9 +41,9 @@ namespace MediaMonkey_Remote_Library.LibraryItems
                 var nodes = await Db.Query(
                     "SELECT ID, Artist, Album, Year, Tracks FROM Albums WHERE ID IN " +
                         "(SELECT Songs.IDAlbum FROM Songs, GenresSongs, Artists " +
-                            "WHERE GenresSongs.IDGenre=" + DbHelper.EscapeQuery(genreId) +
+                            "WHERE GenresSongs.IDGenre='" + DbHelper.EscapeQuery(genreId) + "'" +
                             " AND Songs.ID=GenresSongs.IDSong" +
-                            " AND Artists.ID = " + DbHelper.EscapeQuery(artistId) +
+                            " AND Artists.ID = '" + DbHelper.EscapeQuery(artistId) + "'" +
                             " AND Songs.AlbumArtist = Artists.Artist) ORDER BY Album" + DbHelper.AddExtras(offset, limit), w => Create(w, Db, genreId, artistId));
                 if (SendFolderData)
                 {
@@ -65,9 +65,9 @@ namespace MediaMonkey_Remote_Library.LibraryItems
             return await Db.Query<LibraryNode>(
                     "SELECT Songs.SongTitle, Songs.Album, Songs.AlbumArtist, Songs.Artist, Songs.SongLength, Songs.Rating," +
                         " Songs.ID FROM Songs, GenresSongs, " +
-                        "Artists WHERE Songs.IDAlbum = " + DbHelper.EscapeQuery(albumid) +
-                        " AND GenresSongs.IDSong = Songs.ID AND GenresSongs.IDGenre=" + DbHelper.EscapeQuery(genreId) +
-                        " AND Artists.ID = " + DbHelper.EscapeQuery(artistId) +
+                        "Artists WHERE Songs.IDAlbum = '" + DbHelper.EscapeQuery(albumid) + "'" +
+                        " AND GenresSongs.IDSong = Songs.ID AND GenresSongs.IDGenre='" + DbHelper.EscapeQuery(genreId) + "'" +
+                        " AND Artists.ID = '" + DbHelper.EscapeQuery(artistId) + "'" +
                         " AND Songs.AlbumArtist = Artists.Artist ORDER BY DiscNumber, CAST(TrackNumber as INTEGER)" + DbHelper.AddExtras(offset, limit), Song.Create);
         }
 
@@ -81,16 +81,16 @@ namespace MediaMonkey_Remote_Library.LibraryItems
                 return Db.Count(
                     "SELECT COUNT(1) FROM Albums WHERE ID IN " +
                         "(SELECT Songs.IDAlbum FROM Songs, GenresSongs, Artists " +
-                            "WHERE GenresSongs.IDGenre=" + DbHelper.EscapeQuery(genreId) +
+                            "WHERE GenresSongs.IDGenre='" + DbHelper.EscapeQuery(genreId) + "'" +
                             " AND Songs.ID=GenresSongs.IDSong" +
-                            " AND Artists.ID = " + DbHelper.EscapeQuery(artistId) +
+                            " AND Artists.ID = '" + DbHelper.EscapeQuery(artistId) + "'" +
                             " AND Songs.AlbumArtist = Artists.Artist) ORDER BY Album");
             }
             var albumid = ids[2];
             return Db.Count(
-                "SELECT COUNT(1) FROM Songs, GenresSongs, Artists WHERE Songs.IDAlbum = " + DbHelper.EscapeQuery(albumid) +
-                " AND GenresSongs.IDSong = Songs.ID AND GenresSongs.IDGenre=" + DbHelper.EscapeQuery(genreId) +
-                " AND Artists.ID = " + DbHelper.EscapeQuery(artistId) +
+                "SELECT COUNT(1) FROM Songs, GenresSongs, Artists WHERE Songs.IDAlbum = '" + DbHelper.EscapeQuery(albumid) + "'" +
+                " AND GenresSongs.IDSong = Songs.ID AND GenresSongs.IDGenre='" + DbHelper.EscapeQuery(genreId) + "'" +
+                " AND Artists.ID = '" + DbHelper.EscapeQuery(artistId) + "'" +
                 " AND Songs.AlbumArtist = Artists.Artist ORDER BY DiscNumber, CAST(TrackNumber as INTEGER)");
         }
 
@@ -101,9 +101,9 @@ namespace MediaMonkey_Remote_Library.LibraryItems
             string artistId = ids[1];
             string albumid = ids[2];
             return Task.FromResult("SELECT Songs.* FROM Songs, GenresSongs, " +
-                        "Artists WHERE Songs.IDAlbum = " + DbHelper.EscapeQuery(albumid) +
-                        " AND GenresSongs.IDSong = Songs.ID AND GenresSongs.IDGenre=" + DbHelper.EscapeQuery(genreId) +
-                        " AND Artists.ID = " + DbHelper.EscapeQuery(artistId) +
+                        "Artists WHERE Songs.IDAlbum = '" + DbHelper.EscapeQuery(albumid) + "'" +
+                        " AND GenresSongs.IDSong = Songs.ID AND GenresSongs.IDGenre='" + DbHelper.EscapeQuery(genreId) + "'" +
+                        " AND Artists.ID = '" + DbHelper.EscapeQuery(artistId) + "'" +
                         " AND Songs.AlbumArtist = Artists.Artist ORDER BY DiscNumber, CAST(TrackNumber as INTEGER)");
         }
     }

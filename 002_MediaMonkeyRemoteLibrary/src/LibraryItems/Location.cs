@@ -52,11 +52,11 @@ namespace MediaMonkey_Remote_Library.LibraryItems
                 return await GetFolders(Db, $"IDParentFolder IN (SELECT ID FROM Folders WHERE IDParentFolder = 0)", offset, limit);
             }
 
-            LibraryNode[] folders = await GetFolders(Db, $"IDParentFolder = {DbHelper.EscapeQuery(parentId)}", 0, 0);
+            LibraryNode[] folders = await GetFolders(Db, $"IDParentFolder = '{DbHelper.EscapeQuery(parentId)}'", 0, 0);
             var cutFolders = CutManually(folders, offset, limit);
             if(cutFolders.count > 0 || limit < 1)
             {
-                var songs = await Song.GetSongs($"IDFolder = {DbHelper.EscapeQuery(parentId)}", cutFolders.offset, cutFolders.count, $"DiscNumber, CAST(TrackNumber as INTEGER)");
+                var songs = await Song.GetSongs($"IDFolder = '{DbHelper.EscapeQuery(parentId)}'", cutFolders.offset, cutFolders.count, $"DiscNumber, CAST(TrackNumber as INTEGER)");
                 cutFolders.nodes = cutFolders.nodes.Concat(songs).ToArray();
             }
 
@@ -84,8 +84,8 @@ namespace MediaMonkey_Remote_Library.LibraryItems
             {
                 return await GetFolderCount(Db, $"IDParentFolder IN (SELECT ID FROM Folders WHERE IDParentFolder = 0)");
             }
-            var i = await GetFolderCount(Db, $"IDParentFolder = {DbHelper.EscapeQuery(parentId)}");
-            var j = await Song.GetSongCount(Db, $"IDFolder = {DbHelper.EscapeQuery(parentId)}");
+            var i = await GetFolderCount(Db, $"IDParentFolder = '{DbHelper.EscapeQuery(parentId)}'");
+            var j = await Song.GetSongCount(Db, $"IDFolder = '{DbHelper.EscapeQuery(parentId)}'");
             return i + j;
         }
 
@@ -104,7 +104,10 @@ namespace MediaMonkey_Remote_Library.LibraryItems
             var folders = await Db.QuerySelect<(string id, string parentId)>("Folders", new string[] { "ID", "IDParentFolder" }, "",
                 "", 0, 0, w => (w.Value<string>("ID"), w.Value<string>("IDParentFolder")));
 
-            HashSet<string> set = new HashSet<string>() { parentId };
+            // The root "-1" holds the folders that it lists: the children of the top folders.
+            HashSet<string> set = parentId == "-1"
+                ? new HashSet<string>(folders.Where(p => folders.Any(q => q.id == p.parentId && q.parentId == "0")).Select(p => p.id))
+                : new HashSet<string>() { parentId };
             var processing = true;
             while(processing)
             {
@@ -128,7 +131,7 @@ namespace MediaMonkey_Remote_Library.LibraryItems
                 }
             }
 
-            return $"SELECT * FROM Songs WHERE IDFolder IN ({string.Join(", ", set.Select(DbHelper.EscapeQuery))}) ORDER BY Artist, Album, DiscNumber, CAST(TrackNumber as INTEGER)";
+            return $"SELECT * FROM Songs WHERE IDFolder IN ({string.Join(", ", set.Select(p => "'" + DbHelper.EscapeQuery(p) + "'"))}) ORDER BY Artist, Album, DiscNumber, CAST(TrackNumber as INTEGER)";
         }
     }
 }

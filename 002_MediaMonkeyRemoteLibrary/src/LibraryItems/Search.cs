@@ -25,7 +25,7 @@ namespace MediaMonkey_Remote_Library.LibraryItems
             {"title", "SongTitle LIKE \"%{0}%\""},
             {"album", "Album LIKE \"%{0}%\""},
             {"artist", "(Artist LIKE \"%{0}%\" OR AlbumArtist LIKE \"%{0}%\")"},
-            {"albumartist", "Artist LIKE \"%{0}%\""},
+            {"albumartist", "AlbumArtist LIKE \"%{0}%\""},
             {"genre", "Genre LIKE \"%{0}%\""},
             {"genreName", "GenreName LIKE \"%{0}%\""},
             {"comment", "Comment LIKE \"%{0}%\""},

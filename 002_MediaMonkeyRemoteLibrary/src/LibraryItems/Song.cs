@@ -53,17 +53,17 @@ namespace MediaMonkey_Remote_Library.LibraryItems
 
         public async override Task<LibraryNode[]> GetItems(string parentId, int offset, int limit, JObject additionalData = null)
         {
-            return (await Db.QuerySelect<JObject>("Songs", DefaultFieldsArray, "ID = " + DbHelper.EscapeQuery(parentId), "", offset, limit, null)).Select(Create).ToArray();
+            return (await Db.QuerySelect<JObject>("Songs", DefaultFieldsArray, "ID = '" + DbHelper.EscapeQuery(parentId) + "'", "", offset, limit, null)).Select(Create).ToArray();
         }
 
         public override Task<int> GetItemCount(string parentId, JObject additionalData = null)
         {
-            return Db.Count("SELECT COUNT(1) FROM Songs WHERE ID = " + DbHelper.EscapeQuery(parentId));
+            return Db.Count("SELECT COUNT(1) FROM Songs WHERE ID = '" + DbHelper.EscapeQuery(parentId) + "'");
         }
 
         public override Task<string> GetSongQuery(string parentId, JObject additionalData = null)
         {
-            return Task.FromResult("SELECT * FROM Songs WHERE ID = " + DbHelper.EscapeQuery(parentId));
+            return Task.FromResult("SELECT * FROM Songs WHERE ID = '" + DbHelper.EscapeQuery(parentId) + "'");
         }
 
         public static async Task<LibraryNode[]> GetSongs(string where, int offset, int limit, string orderby = "DiscNumber, CAST(TrackNumber as INTEGER)")

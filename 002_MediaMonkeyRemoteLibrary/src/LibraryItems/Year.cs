@@ -23,7 +23,7 @@ namespace MediaMonkey_Remote_Library.LibraryItems
                 Title = "Years",
                 ID = "-1",
                 DataType = DataType.Year,
-                Artist = "From " + years.Min() + " to " + years.Max()
+                Artist = years.Any() ? "From " + years.Min() + " to " + years.Max() : ""
             };
         }
 
@@ -54,7 +54,7 @@ namespace MediaMonkey_Remote_Library.LibraryItems
             }
 
             var albums = await Db.Query(
-                string.Format("SELECT DISTINCT IDAlbum FROM Songs WHERE Year >= {0} * 10000 AND Year < {0} * 10000 + 10000 ORDER BY Album ASC", DbHelper.EscapeQuery(parentId)),
+                string.Format("SELECT DISTINCT IDAlbum FROM Songs WHERE Year >= '{0}' * 10000 AND Year < '{0}' * 10000 + 10000 ORDER BY Album ASC", DbHelper.EscapeQuery(parentId)),
                 w => w.Value<string>(0));
             string where = string.Join(",", albums);
             return await Album.GetAlbums(Db, "ID IN (" + where + ")", offset, limit);
@@ -68,7 +68,7 @@ namespace MediaMonkey_Remote_Library.LibraryItems
             }
 
             var albums = await Db.Query(
-                string.Format("SELECT DISTINCT IDAlbum FROM Songs WHERE Year >= {0} * 10000 AND Year < {0} * 10000 + 10000 ORDER BY Album ASC", DbHelper.EscapeQuery(parentId)),
+                string.Format("SELECT DISTINCT IDAlbum FROM Songs WHERE Year >= '{0}' * 10000 AND Year < '{0}' * 10000 + 10000 ORDER BY Album ASC", DbHelper.EscapeQuery(parentId)),
                 w => w.Value<string>(0));
             string where = string.Join(",", albums);
             return await Album.GetAlbumCount(Db, "ID IN (" + where + ")");
@@ -77,7 +77,7 @@ namespace MediaMonkey_Remote_Library.LibraryItems
         public override Task<string> GetSongQuery(string parentId, JObject additionalData = null)
         {
             return Task.FromResult(GetSongQueryFromWhere(
-                string.Format("Year >= {0} * 10000 AND Year < {0} * 10000 + 10000", DbHelper.EscapeQuery(parentId))));
+                string.Format("Year >= '{0}' * 10000 AND Year < '{0}' * 10000 + 10000", DbHelper.EscapeQuery(parentId))));
         }
     }
 }

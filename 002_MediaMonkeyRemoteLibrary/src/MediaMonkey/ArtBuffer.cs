@@ -102,16 +102,22 @@ namespace MediaMonkey_Remote_Library.MediaMonkey
 
         public void Invalidate()
         {
-            _artHashToArt.Clear();
-            _artPathToArtHash.Clear();
+            lock (_locker)
+            {
+                _artHashToArt.Clear();
+                _artPathToArtHash.Clear();
+            }
         }
 
         internal Bitmap GetBitmapForArtHash(string artHash)
         {
             // Returns null for unknown hashes; a null key is checked first because dictionary
             // lookup throws on null.
-            if (artHash != null && _artHashToArt.TryGetValue(artHash, out var art)) return art;
-            return null;
+            lock (_locker)
+            {
+                if (artHash != null && _artHashToArt.TryGetValue(artHash, out var art)) return art;
+                return null;
+            }
         }
 
         public string HandleArtPath(string artPath)

@@ -29,8 +29,6 @@ namespace MediaMonkey_Remote_Library.MediaMonkey
             catch (Exception ex)
             {
                 logger.Error(ex, "Failed to initialize volume controller.");
-                // ConstructorExceptions is never assigned here, so this Add throws unless the list
-                // was set beforehand.
                 ConstructorExceptions.Add(ex);
             }
 
@@ -55,7 +53,7 @@ namespace MediaMonkey_Remote_Library.MediaMonkey
 
         public Library.Library Library { get; private set; }
 
-        public List<Exception> ConstructorExceptions { get; set; }
+        public List<Exception> ConstructorExceptions { get; set; } = new List<Exception>();
 
         public VolumeOperations Volume { get; private set; }
         public ArtBuffer ArtBuffer { get; private set; }

@@ -212,8 +212,8 @@ namespace MediaMonkey_Remote_Library.MediaMonkey
                 HardKill();
             }
 
-            // Polls up to 5 seconds, including helper processes; at i = 0, 10, 20, 30 and 40
-            // anything still running is force-killed, so a polite close gets 100 ms before the
+            // Polls up to 5 seconds, including helper processes; at i = 10, 20, 30 and 40
+            // anything still running is force-killed, so a polite close gets a second before the
             // first forced kill.
             for (var i = 0; i < 50; i++)
             {
@@ -223,7 +223,7 @@ namespace MediaMonkey_Remote_Library.MediaMonkey
                     logger.Info("Completely closed.");
                     return true;
                 }
-                else if (i % 10 == 0)
+                else if (i % 10 == 0 && i > 0)
                 {
                     HardKill();
                 }
@@ -239,7 +239,14 @@ namespace MediaMonkey_Remote_Library.MediaMonkey
             foreach (var p in FindRunningMediaMonkeyProcesses(false, true))
             {
                 logger.Info("Killing: " + p.Path);
-                p.Process.Kill();
+                try
+                {
+                    p.Process.Kill();
+                }
+                catch (InvalidOperationException)
+                {
+                    // It exited after it was found.
+                }
             }
         }
     }

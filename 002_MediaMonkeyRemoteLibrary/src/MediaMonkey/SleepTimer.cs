@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using System.Timers;
 using MediaMonkey_Remote_Library.Communication;
 using MediaMonkey_Remote_Library.Windows;
+using NLog;
 
 namespace MediaMonkey_Remote_Library.MediaMonkey
 {
@@ -12,6 +13,7 @@ namespace MediaMonkey_Remote_Library.MediaMonkey
     /// </summary>
     public class SleepTimer
     {
+        private static Logger logger = LogManager.GetCurrentClassLogger();
         private readonly Timer _timer = new Timer();
 
         public SleepTimer()
@@ -81,8 +83,9 @@ namespace MediaMonkey_Remote_Library.MediaMonkey
             // Stopping before acting makes the timer one-shot and raises the status event, so
             // listeners see it inactive before the action runs.
             Cancel();
-            // Not awaited: the elapsed handler returns while the player call is still in progress.
-            PerformAction();
+            // Not awaited: the elapsed handler returns while the player call is still in progress;
+            // a failure is logged.
+            PerformAction().ContinueWith(t => logger.Error(t.Exception, "Sleep timer action " + Command + " failed."), TaskContinuationOptions.OnlyOnFaulted);
         }
 
         public async Task PerformAction()
@@ -105,18 +108,18 @@ namespace MediaMonkey_Remote_Library.MediaMonkey
                     break;
                 // Playback is paused before shutdown, hibernate and sleep, but not before lock.
                 case Commands.ComputerShutDown:
-                    await m.Player5.PausePlaybackAsync();
+                    await Pause(m);
                     Power.Shutdown();
                     break;
                 case Commands.ComputerHibernate:
-                    await m.Player5.PausePlaybackAsync();
+                    await Pause(m);
                     Power.Hibernate();
                     break;
                 case Commands.ComputerLock:
                     Power.Lock();
                     break;
                 case Commands.ComputerSleep:
-                    await m.Player5.PausePlaybackAsync();
+                    await Pause(m);
                     Power.Sleep();
                     break;
                 case Commands.Toggle:
@@ -129,6 +132,21 @@ namespace MediaMonkey_Remote_Library.MediaMonkey
 
             // Raised only after the awaited player call completes; a throwing call skips it.
             OnTimerExecuted(this);
+        }
+
+        /// <summary>
+        /// Pauses before a power action; a player that can't be reached doesn't stop that action.
+        /// </summary>
+        private static async Task Pause(Controller m)
+        {
+            try
+            {
+                await m.Player5.PausePlaybackAsync();
+            }
+            catch (Exception ex)
+            {
+                logger.Warn(ex, "Could not pause before the power action.");
+            }
         }
     }
 }

@@ -48,7 +48,7 @@ namespace MediaMonkey_Remote_Library.MediaMonkey
             {
                 // Probes write access by nudging the volume by one step and reading it back; an
                 // unchanged or zero result means the control cannot be changed. For example 40 is
-                // written as 39 and must read back as 39.
+                // written as 39 and must read back as 39, then 40 is written back.
                 _mv = new VistaVolume();
                 var v = _mv.Volume;
                 if (v > 1)
@@ -65,6 +65,7 @@ namespace MediaMonkey_Remote_Library.MediaMonkey
                 }
                 else if (v < 0)
                     throw new Exception("Could not read the volume.");
+                _mv.Volume = v;
             }
             catch (Exception ex)
             {

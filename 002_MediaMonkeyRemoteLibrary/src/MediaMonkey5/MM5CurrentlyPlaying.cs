@@ -113,16 +113,16 @@ namespace MediaMonkey_Remote_Library.MediaMonkey5
 
         internal async Task<string> PlaySongsById(IList<string> songIds, bool shuffled)
         {
-            return await _conn.Get<string>("mmrHelper.currentlyPlaying.playSongsByIdAsync(" + Js.ToJs(songIds, false) + ", " + Js.ToJs(shuffled) + ");", MediaMonkeyChromeConnection.LongTimeout);
+            return await _conn.Get<string>("mmrHelper.currentlyPlaying.playSongsByIdAsync(" + Js.ToJs(songIds) + ", " + Js.ToJs(shuffled) + ");", MediaMonkeyChromeConnection.LongTimeout);
         }
         internal async Task<string> PlaySongsNextById(IList<string> songIds, bool shuffled)
         {
-            return await _conn.Get<string>("mmrHelper.currentlyPlaying.playSongsNextByIdAsync(" + Js.ToJs(songIds, false) + ", " + Js.ToJs(shuffled) + ");", MediaMonkeyChromeConnection.LongTimeout);
+            return await _conn.Get<string>("mmrHelper.currentlyPlaying.playSongsNextByIdAsync(" + Js.ToJs(songIds) + ", " + Js.ToJs(shuffled) + ");", MediaMonkeyChromeConnection.LongTimeout);
         }
 
         internal async Task<string> PlaySongsLastById(IList<string> songIds, bool shuffled)
         {
-            return await _conn.Get<string>("mmrHelper.currentlyPlaying.playSongsLastByIdAsync(" + Js.ToJs(songIds, false) + ", " + Js.ToJs(shuffled) + ");", MediaMonkeyChromeConnection.LongTimeout);
+            return await _conn.Get<string>("mmrHelper.currentlyPlaying.playSongsLastByIdAsync(" + Js.ToJs(songIds) + ", " + Js.ToJs(shuffled) + ");", MediaMonkeyChromeConnection.LongTimeout);
         }
 
         public async virtual Task<string> PlayTracks(string query, AddToPlaylistPosition position, bool shuffled)

@@ -45,7 +45,7 @@ namespace MediaMonkey_Remote_Library.MediaMonkey5
                 {
                     var res = await webClient.GetStringAsync("/json").ConfigureAwait(false);
                     var mainWindow = JsonConvert.DeserializeObject<JObject[]>(res).FirstOrDefault(s => s.Value<string>("url") == "file:///mainwindow.html");
-                    var wsAddress = mainWindow?.Value<string>("webSocketDebuggerUrl").Replace("ws://localhost", "ws://127.0.0.1");
+                    var wsAddress = mainWindow?.Value<string>("webSocketDebuggerUrl")?.Replace("ws://localhost", "ws://127.0.0.1");
                     if (string.IsNullOrWhiteSpace(wsAddress)) return; // can't connect at this time
                     _session = new ChromeSession(wsAddress) { CommandTimeout = 15 * 1000 };
                 }
@@ -80,6 +80,7 @@ namespace MediaMonkey_Remote_Library.MediaMonkey5
             catch (Exception ex)
             {
                 logger.Error(ex, "Failed to open session: " + ex.Message);
+                _session = null;
             }
         }
 
@@ -87,7 +88,7 @@ namespace MediaMonkey_Remote_Library.MediaMonkey5
         {
             if (e.Type == "log")
             {
-                logger.Debug("JS: " + (e.Args.Length <= 1 ? e.Args[0].Value : (object)e.Args.Select(p => p.Value)));
+                logger.Debug("JS: " + (e.Args.Length == 1 ? e.Args[0].Value : (object)e.Args.Select(p => p.Value)));
             }
             else if(e.Type == "debug")
             {
@@ -179,7 +180,7 @@ namespace MediaMonkey_Remote_Library.MediaMonkey5
 
         public async Task<bool> CheckConnection()
         {
-            if (this.Database == null || this.Player == null || this.CurrentlyPlaying == null || _session.IsDisposed) return false;
+            if (this.Database == null || this.Player == null || this.CurrentlyPlaying == null || _session?.IsDisposed != false) return false;
             try
             {
                 if (DateTime.Now.Subtract(_lastConnectionSuccess).TotalSeconds < 10) return true;   // return true if last check has succeeded in the last 10 seconds

@@ -105,6 +105,8 @@ namespace MediaMonkey_Remote_Library.Communication.Helpers
 				case Commands.RemoveMultipleFromPlaylist:
 				case Commands.PlayLibraryNodes:
 				case Commands.PlayLibraryNodesNext:
+				case Commands.AddParentStartPlayingThis:
+				case Commands.RandomizeNowPlaying:
 					return perm.ModifyPlaylist;
 
 				// Check for playlist add permission too!
@@ -159,6 +161,7 @@ namespace MediaMonkey_Remote_Library.Communication.Helpers
 					return perm.ModifyEqualizer;
 
 				case Commands.SavePlaylist:
+				case Commands.AddToPlaylist:
 					return perm.ModifyLibrary;
 
 				case Commands.SetSleepTimer:

@@ -33,12 +33,12 @@ namespace MediaMonkey_Remote_Library.Communication.Server
                 MMRS.Instance.Stats.LastCommand = DateTime.Now;
                 MMRS.Instance.Stats.BytesReceived += req.RequestLength;
                 DateTime start = DateTime.Now;
-                // The async delegate gives up its thread at the first await, so IsAlive can become
-                // false while the command is still running; the 60 s limit then no longer applies.
-                Thread thread = new Thread(new ThreadStart(async delegate
+                // The thread waits for the whole translation, so IsAlive stays true until the command
+                // ends and the 60 s limit applies to all of it.
+                Thread thread = new Thread(new ThreadStart(delegate
                 {
                     req.Source = source;
-                    await MMRS.Instance.Translator.Translate(req);
+                    MMRS.Instance.Translator.Translate(req).Wait();
                     logger.Debug("Finished handling command after " + DateTime.Now.Subtract(start).TotalMilliseconds + " ms.");
                 }));
                 thread.Start();

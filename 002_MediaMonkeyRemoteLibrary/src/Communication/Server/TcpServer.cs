@@ -169,6 +169,7 @@ namespace MediaMonkey_Remote_Library.Communication.Server
 			catch (Exception e)
 			{
 				logger.Error(e, "ReceiveCallback");
+				(ar.AsyncState as StateObject)?.WorkSocket.Close();
 			}
 		}
 
@@ -177,6 +178,8 @@ namespace MediaMonkey_Remote_Library.Communication.Server
 			if (state.Sb == null || state.Sb.Length == 0)
 			{
 				logger.Warn("Got empty state. Iffy.");
+				// Nothing more comes from a client that closed its side.
+				state.WorkSocket.Close();
 				return;
 			}
 			InternalMessageReceived(state, state.Sb.ToString().Replace("\n", ""));

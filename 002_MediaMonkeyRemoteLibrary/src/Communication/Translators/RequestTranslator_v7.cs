@@ -174,8 +174,8 @@ namespace MediaMonkey_Remote_Library.Communication.Translators
                         await _controller.Player5.SetStopAfterCurrentAsync(req.GetArgumentAsInt(0) == 1);
                         break;
                     case Commands.SetBalance:
-                        // Clients send balance as 0..200 with 100 as centre, so 150 becomes a
-                        // panning of 50; CreateStatus maps it back with Panning * 100 + 100.
+                        // Clients send balance as 0..200 with 100 as centre, so 150 becomes 50 and a
+                        // panning of 0.5; CreateStatus maps it back with Panning * 100 + 100.
                         await _controller.Player5.SetPanningAsync(req.GetArgumentAsInt(0) - 100);
                         break;
                     case Commands.SystemVolume:
@@ -334,6 +334,11 @@ namespace MediaMonkey_Remote_Library.Communication.Translators
                             bitmap = ResizeWithin(bitmap, width, height);
                         }
                         byte[] artBytes = ImageToByte2(bitmap);
+                        // Only the resized copy is this request's own; the cached bitmap stays.
+                        if (bitmap != null && width > 5 && height > 5)
+                        {
+                            bitmap.Dispose();
+                        }
                         // The art hash is echoed back so the client can match the reply to its
                         // request.
                         resp.SetJson("guid", artHash);
