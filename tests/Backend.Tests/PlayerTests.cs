@@ -101,10 +101,8 @@ namespace Backend.Tests
         [Fact]
         public void ACommandWaitsUntilTheOneBeforeItEnds()
         {
-            using (var mm = new MediaMonkeyProcess())
-            using (var server = new ServerProcess())
+            MediaMonkeyProcess.WithServer((server, mm) =>
             {
-                ServerProcess.WaitFor(() => server.Send(Commands.GetStatus).Value<int>("s") == 0, 60);
                 // A player that stops answering holds up Play, and the next client's command waits behind it.
                 Process.Start("kill", "-STOP " + mm.Process.Id).WaitForExit();
                 try
@@ -125,7 +123,7 @@ namespace Backend.Tests
                 {
                     Process.Start("kill", "-CONT " + mm.Process.Id).WaitForExit();
                 }
-            }
+            });
         }
 
         [Fact]

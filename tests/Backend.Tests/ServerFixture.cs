@@ -201,13 +201,16 @@ namespace Backend.Tests
         }
 
         /// <summary>Runs the test with the stand-in and a server that is connected to it, and ends both.</summary>
-        public static void WithServer(Action<ServerProcess> test, JObject settings = null, string home = null, string changes = null)
+        public static void WithServer(Action<ServerProcess> test, JObject settings = null, string home = null, string changes = null) =>
+            WithServer((server, mm) => test(server), settings, home, changes);
+
+        public static void WithServer(Action<ServerProcess, MediaMonkeyProcess> test, JObject settings = null, string home = null, string changes = null)
         {
-            using (new MediaMonkeyProcess(changes))
+            using (var mm = new MediaMonkeyProcess(changes))
             using (var server = new ServerProcess(settings, home))
             {
                 ServerProcess.WaitFor(() => server.Send(MediaMonkey_Remote_Library.Communication.Commands.GetStatus).Value<int>("s") == 0, 60);
-                test(server);
+                test(server, mm);
             }
         }
 

@@ -329,16 +329,14 @@ namespace MediaMonkey_Remote_Library.Communication.Translators
                             }
                         }
                         // Sizes of 5 or less, including the -1 default, skip resizing.
+                        Bitmap resized = null;
                         if (bitmap != null && width > 5 && height > 5)
                         {
-                            bitmap = ResizeWithin(bitmap, width, height);
+                            bitmap = resized = ResizeWithin(bitmap, width, height);
                         }
                         byte[] artBytes = ImageToByte2(bitmap);
                         // Only the resized copy is this request's own; the cached bitmap stays.
-                        if (bitmap != null && width > 5 && height > 5)
-                        {
-                            bitmap.Dispose();
-                        }
+                        resized?.Dispose();
                         // The art hash is echoed back so the client can match the reply to its
                         // request.
                         resp.SetJson("guid", artHash);
