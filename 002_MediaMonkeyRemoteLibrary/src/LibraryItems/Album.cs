@@ -22,12 +22,12 @@ namespace MediaMonkey_Remote_Library.LibraryItems
             {
                 Title = "Albums",
                 ID = "-1",
-                DataType = MediaMonkey_Remote_Library.Enums.DataType.Album,
+                DataType = DataType.Album,
                 Artist = FormatOrEmpty("Albums: ", await GetItemCount("-1")),
             };
         }
 
-        public static LibraryNode Create(string yearString, string album, string artist, string trackNumber, string id, MediaMonkey_Remote_Library.Enums.DataType dt = MediaMonkey_Remote_Library.Enums.DataType.Album)
+        public static LibraryNode Create(string yearString, string album, string artist, string trackNumber, string id, DataType dt = DataType.Album)
         {
             string year = "";
             if (LibraryNode.ParseDate(yearString, out System.DateTime dateTime))

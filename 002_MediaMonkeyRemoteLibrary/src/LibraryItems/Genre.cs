@@ -20,7 +20,7 @@ namespace MediaMonkey_Remote_Library.LibraryItems
             {
                 Title = "Genres",
                 ID = "-1",
-                DataType = MediaMonkey_Remote_Library.Enums.DataType.Genre,
+                DataType = DataType.Genre,
                 Artist = FormatOrEmpty("Genres: ", await GetItemCount("-1")),
             };
         }
@@ -40,7 +40,7 @@ namespace MediaMonkey_Remote_Library.LibraryItems
                 Artist = count == -1 ? "" : "Albums: " + count.ToString(),
                 Album = "Tracks: " + w.Value<int>(2).ToString("n0"),
                 ID = id,
-                DataType = MediaMonkey_Remote_Library.Enums.DataType.Genre,
+                DataType = DataType.Genre,
             };
         }
 

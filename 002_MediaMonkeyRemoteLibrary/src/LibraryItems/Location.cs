@@ -25,7 +25,7 @@ namespace MediaMonkey_Remote_Library.LibraryItems
             {
                 Title = "Location",
                 ID = "-1",
-                DataType = MediaMonkey_Remote_Library.Enums.DataType.Folder,
+                DataType = DataType.Folder,
                 Artist = FormatOrEmpty("Tracks: ", count),
             };
         }
@@ -38,7 +38,7 @@ namespace MediaMonkey_Remote_Library.LibraryItems
             {
                 ln.Album = "Tracks: " + w.Value<int>("TrackCount").ToString("n0");
             }
-            ln.DataType = MediaMonkey_Remote_Library.Enums.DataType.Folder;
+            ln.DataType = DataType.Folder;
             ln.Title = w.Value<string>("Folder");
             ln.ID = w.Value<string>("ID");
 

@@ -107,7 +107,7 @@ namespace MediaMonkey_Remote_Library.MediaMonkey
             {
                 // A caller that already confirmed the connection passes true to skip a second
                 // round trip.
-                isConnected = isConnected == true || await MM5Conn.CheckConnection();
+                isConnected = isConnected || await MM5Conn.CheckConnection();
 
                 MediaMonkeyStatus = isConnected ? MediaMonkeyStatus.RunningAndConnected : MediaMonkeyStatus.RunningButUnconnectable;
             }

@@ -46,7 +46,7 @@ namespace MediaMonkey_Remote_Library.MediaMonkey5
         public async Task StartPlaybackAsync() => await _conn.SendCommandAsync("app.player.playAsync()");
         public async Task StopPlaybackAsync() => await _conn.SendCommandAsync("app.player.stopAsync()");
         public async Task TogglePlaybackAsync() => await _conn.SendCommandAsync("app.player.playPauseAsync()");
-        public async Task SetPanningAsync(int value) => await _conn.SendCommandAsync("app.player.panning = " + (value / (double)100).ToString(CultureInfo.InvariantCulture));
+        public async Task SetPanningAsync(int value) => await _conn.SendCommandAsync("app.player.panning = " + (value / 100.0).ToString(CultureInfo.InvariantCulture));
         public async Task ClearPlaylistAsync() => await _conn.SendCommandAsync("app.player.clearPlaylistAsync()");
         public async Task SetStopAfterCurrentAsync(bool value) => await _conn.SendCommandAsync("app.player.stopAfterCurrentTrack = " + Js.ToString(value));
         public async Task SetCurrentlyPlayingIndex(int index)

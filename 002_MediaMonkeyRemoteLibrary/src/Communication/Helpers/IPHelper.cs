@@ -122,7 +122,7 @@ namespace MediaMonkey_Remote_Library.Communication.Helpers
                 settings.Port + "?" +
                 settings.ServerName + "?" +
                 string.Join("!", ipAddresses) + "?" +
-                string.Join("!", ipAddresses.Select(MediaMonkey_Remote_Library.Communication.Helpers.IPHelper.GetMac)) +  "?"
+                string.Join("!", ipAddresses.Select(GetMac)) +  "?"
                 + settings.UniqueId;
         }
 

@@ -11,7 +11,7 @@ namespace MediaMonkey_Remote_Library.Communication.Server
     /// </summary>
     public abstract class AServer
     {
-        private static Logger logger = NLog.LogManager.GetCurrentClassLogger();
+        private static Logger logger = LogManager.GetCurrentClassLogger();
 
         public abstract void Kill();
 
@@ -24,7 +24,7 @@ namespace MediaMonkey_Remote_Library.Communication.Server
             // the caller is blocked until the command ends or times out.
             lock (this)
             {
-                if (req.NeedsNoReply && DateTime.Now.Subtract(req.ReceptionTime).TotalMilliseconds > 50.0)
+                if (req.NeedsNoReply && DateTime.Now.Subtract(req.ReceptionTime).TotalMilliseconds > 50)
                 {
                     logger.Warn("Dropped quick command due to timeout.");
                     return;

@@ -168,7 +168,7 @@ namespace MediaMonkey_Remote_Library.Communication.Translators
                             }
                         }
                         // Argument 0 is a percentage; 25 becomes a progress of 0.25.
-                        await _controller.Player5.SetProgressAsync((double)req.GetArgumentAsInt(0) / 100.0);
+                        await _controller.Player5.SetProgressAsync(req.GetArgumentAsInt(0) / 100.0);
                         break;
                     case Commands.StopAfterCurrent:
                         await _controller.Player5.SetStopAfterCurrentAsync(req.GetArgumentAsInt(0) == 1);
@@ -185,14 +185,14 @@ namespace MediaMonkey_Remote_Library.Communication.Translators
                         {
                             _controller.Volume.SystemVolume = req.GetArgumentAsInt(0);
                         }
-                        catch (System.Exception ex)
+                        catch (Exception ex)
                         {
                             logger.Error(ex, "Failed to set system volume.");
                             resp.SetError("Sorry, there are some occasional problems with system volume. Working on it!");
                         }
                         break;
                     case Commands.MMVolume:
-                        await _controller.Player5.SetVolumeAsync((double)req.GetArgumentAsInt(0) / 100.0);
+                        await _controller.Player5.SetVolumeAsync(req.GetArgumentAsInt(0) / 100.0);
                         break;
                     case Commands.GetMacAddress:
                         resp.SetData(IPHelper.GetMac(req.Source.GetIp()));
@@ -245,7 +245,7 @@ namespace MediaMonkey_Remote_Library.Communication.Translators
                         MMRS.Instance.Clients.SetData(req.Uuid, req.Json);
                         break;
                     case Commands.GetListsFromDB:
-                        resp.SetData((await _controller.Library.GetListsFromDB()));
+                        resp.SetData(await _controller.Library.GetListsFromDB());
                         break;
                     case Commands.GetConnectionString:
                         resp.SetData(IPHelper.GenerateConnectionString());
@@ -273,12 +273,12 @@ namespace MediaMonkey_Remote_Library.Communication.Translators
                             // count leaves "Ok." as the data.
                             if (req.ArgumentCount == 2)
                             {
-                                resp.SetData((await _controller.CurrentlyPlaying.GetTrackDetails(req.GetArgumentAsInt(0), req.GetArgumentAsInt(1))), includeCount: false);
+                                resp.SetData(await _controller.CurrentlyPlaying.GetTrackDetails(req.GetArgumentAsInt(0), req.GetArgumentAsInt(1)), includeCount: false);
                                 break;
                             }
                             if (req.ArgumentCount == 1)
                             {
-                                resp.SetData((await _controller.Library.GetSongList(req.Arguments[0].Split(','))), includeCount: false);
+                                resp.SetData(await _controller.Library.GetSongList(req.Arguments[0].Split(',')), includeCount: false);
                                 break;
                             }
                             break;
@@ -286,7 +286,7 @@ namespace MediaMonkey_Remote_Library.Communication.Translators
                     case Commands.GetMultipleSongDetailsByIndex:
                         // A single non-numeric entry makes int.Parse throw, and the whole request
                         // fails through the outer catch.
-                        resp.SetData((await _controller.CurrentlyPlaying.GetTrackDetails(req.Arguments[0].Split(',').Select(int.Parse).ToList())), includeCount: false);
+                        resp.SetData(await _controller.CurrentlyPlaying.GetTrackDetails(req.Arguments[0].Split(',').Select(int.Parse).ToList()), includeCount: false);
                         break;
                     case Commands.GetVersion:
                         resp.SetData(100.ToString());
@@ -318,8 +318,8 @@ namespace MediaMonkey_Remote_Library.Communication.Translators
                             // Custom sizes come as "cw<width>" and "ch<height>" arguments; "cw120"
                             // gives 120. If either is missing, First throws and the request fails
                             // through the outer catch.
-                            width = int.Parse(req.Arguments.First((string p) => p.StartsWith("cw")).Substring(2));
-                            height = int.Parse(req.Arguments.First((string p) => p.StartsWith("ch")).Substring(2));
+                            width = int.Parse(req.Arguments.First(p => p.StartsWith("cw")).Substring(2));
+                            height = int.Parse(req.Arguments.First(p => p.StartsWith("ch")).Substring(2));
                             if (bitmap != null)
                             {
                                 // Capping at the source size means custom sizes shrink an image
@@ -350,7 +350,7 @@ namespace MediaMonkey_Remote_Library.Communication.Translators
                         }
                         // Counts the encoded size before the Base64 step, which adds about a third
                         // when sent.
-                        MMRS.Instance.Stats.ArtBytesSent += ((artBytes != null) ? artBytes.Length : 0);
+                        MMRS.Instance.Stats.ArtBytesSent += artBytes?.Length ?? 0;
                         break;
                     case Commands.ComputerHibernate:
                         Power.Hibernate();
@@ -380,13 +380,13 @@ namespace MediaMonkey_Remote_Library.Communication.Translators
                         Power.Restart();
                         break;
                     case Commands.StartMediaMonkey:
-                        if (!(await _controller.MediaMonkey.Launch()))
+                        if (!await _controller.MediaMonkey.Launch())
                         {
                             resp.SetError("Couldn't launch MediaMonkey.");
                         }
                         break;
                     case Commands.KillMediaMonkey:
-                        if (!(await _controller.MediaMonkey.Kill()))
+                        if (!await _controller.MediaMonkey.Kill())
                         {
                             resp.SetError("Couldn't close MediaMonkey.");
                         }
@@ -395,16 +395,16 @@ namespace MediaMonkey_Remote_Library.Communication.Translators
                         _controller.OnLaunchUpdateRequested();
                         break;
                     case Commands.GetRootLibraryNodes:
-                        resp.SetData((await _controller.Library.GetLibraryRoot(client.Permissions)), includeCount: true);
+                        resp.SetData(await _controller.Library.GetLibraryRoot(client.Permissions), includeCount: true);
                         break;
                     case Commands.RemoveMultipleFromPlaylist:
                         resp.SetMessage(await _controller.CurrentlyPlaying.RemoveMultiple(req.Arguments.Select(int.Parse)));
                         break;
                     case Commands.GetTrackDetails:
-                        resp.SetData((await _controller.Library.GetTrackDetails(req.GetArgumentAsInt(0))));
+                        resp.SetData(await _controller.Library.GetTrackDetails(req.GetArgumentAsInt(0)));
                         break;
                     case Commands.GetLyrics:
-                        resp.SetData((await MiniLyrics.GetLyrics(req.GetArgumentAsInt(0))));
+                        resp.SetData(await MiniLyrics.GetLyrics(req.GetArgumentAsInt(0)));
                         break;
                     case Commands.GetLibraryContents:
                         {
@@ -414,16 +414,16 @@ namespace MediaMonkey_Remote_Library.Communication.Translators
                             DataType type = (DataType)req.Json.GetInt("type");
                             string id = req.Json.GetString("id");
                             JObject additional = req.Json.GetJsonOrDefault("additional");
-                            int start = (req.Json.Has("start") ? req.Json.GetInt("start") : 0);
+                            int start = req.Json.Has("start") ? req.Json.GetInt("start") : 0;
                             logger.Info("Get library contents: " + type.ToString() + ", id=" + id + ", count=" + count + ", offset=" + start + ", additional=" + additional);
-                            resp.SetData((await _controller.Library.GetContents(type, id, start, count, additional)), includeCount: false);
+                            resp.SetData(await _controller.Library.GetContents(type, id, start, count, additional), includeCount: false);
                             // The total count is fetched on its own after the page, so it can
                             // differ from the page if the library changes between the two calls.
                             resp.SetJson("count", await _controller.Library.GetContentCount(type, id, additional));
                             break;
                         }
                     case Commands.GetPlaylists:
-                        resp.SetData((await _controller.Library.GetLinearPlaylistList()), includeCount: false);
+                        resp.SetData(await _controller.Library.GetLinearPlaylistList(), includeCount: false);
                         break;
                     case Commands.AddToPlaylist:
                         {
@@ -456,7 +456,7 @@ namespace MediaMonkey_Remote_Library.Communication.Translators
                         logger.Debug("Inside play block.");
                         // A third argument is an optional index; with two or fewer arguments -1 is
                         // passed. Only the presence of "shuffle" counts, not its value.
-                        resp.SetMessage(await _controller.Library.Play(req.Arguments[0], req.Arguments[1], (req.ArgumentCount <= 2) ? (-1) : req.GetArgumentAsInt(2), req.Command, req.Json.Has("shuffle")));
+                        resp.SetMessage(await _controller.Library.Play(req.Arguments[0], req.Arguments[1], req.ArgumentCount <= 2 ? -1 : req.GetArgumentAsInt(2), req.Command, req.Json.Has("shuffle")));
                         break;
                     case Commands.PlayLibraryNodes:
                     case Commands.PlayLibraryNodesNext:
@@ -488,7 +488,7 @@ namespace MediaMonkey_Remote_Library.Communication.Translators
                             setDate = setDate.Date.AddHours(req.Json.GetInt("hour")).AddMinutes(req.Json.GetInt("minute"));
                             if (setDate < DateTime.Now)
                             {
-                                setDate = setDate.AddDays(1.0);
+                                setDate = setDate.AddDays(1);
                             }
                             MMRS.Instance.Controller.SleepTimer.SetTimer(setDate, (Commands)req.Json.GetInt("command"));
                         }
@@ -674,7 +674,7 @@ namespace MediaMonkey_Remote_Library.Communication.Translators
 
         private static ImageCodecInfo GetEncoder(ImageFormat format)
         {
-            return ImageCodecInfo.GetImageDecoders().FirstOrDefault((ImageCodecInfo codec) => codec.FormatID == format.Guid);
+            return ImageCodecInfo.GetImageDecoders().FirstOrDefault(codec => codec.FormatID == format.Guid);
         }
 
         private decimal CharValueOf(char c)
