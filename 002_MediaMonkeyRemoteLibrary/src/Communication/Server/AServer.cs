@@ -35,29 +35,28 @@ namespace MediaMonkey_Remote_Library.Communication.Server
                 DateTime start = DateTime.Now;
                 // The thread waits for the whole translation, so IsAlive stays true until the command
                 // ends and the 60 s limit applies to all of it.
-                Thread thread = new Thread(new ThreadStart(delegate
+                Thread thread = new Thread(() =>
                 {
                     req.Source = source;
                     MMRS.Instance.Translator.Translate(req).Wait();
                     logger.Debug("Finished handling command after " + DateTime.Now.Subtract(start).TotalMilliseconds + " ms.");
-                }));
+                });
                 thread.Start();
                 while (thread.IsAlive)
                 {
                     Thread.Sleep(100);
-                    if (!(DateTime.Now.Subtract(start).TotalSeconds > 60.0))
+                    if (DateTime.Now.Subtract(start).TotalSeconds > 60)
                     {
-                        continue;
+                        logger.Warn("KILLED command after " + DateTime.Now.Subtract(start).TotalMilliseconds + " ms.");
+                        // Thread.Abort is used to stop a command that has run past 60 seconds; if the
+                        // command has not replied yet, the client then gets a timeout error.
+                        thread.Abort();
+                        if (!req.Finished)
+                        {
+                            req.ReplyError("Command timeout error!", NetworkStatus.Failure);
+                        }
+                        break;
                     }
-                    logger.Warn("KILLED command after " + DateTime.Now.Subtract(start).TotalMilliseconds + " ms.");
-                    // Thread.Abort is used to stop a command that has run past 60 seconds; if the
-                    // command has not replied yet, the client then gets a timeout error.
-                    thread.Abort();
-                    if (!req.Finished)
-                    {
-                        req.ReplyError("Command timeout error!", NetworkStatus.Failure);
-                    }
-                    break;
                 }
             }
         }

@@ -484,8 +484,7 @@ namespace MediaMonkey_Remote_Library.Communication.Translators
                             // The hour and minute are added to today's midnight; a time already
                             // past moves to tomorrow, so 23:00 requested at 23:30 fires the next
                             // day.
-                            DateTime setDate = DateTime.Now;
-                            setDate = setDate.Date.AddHours(req.Json.GetInt("hour")).AddMinutes(req.Json.GetInt("minute"));
+                            DateTime setDate = DateTime.Today.AddHours(req.Json.GetInt("hour")).AddMinutes(req.Json.GetInt("minute"));
                             if (setDate < DateTime.Now)
                             {
                                 setDate = setDate.AddDays(1);
@@ -657,7 +656,6 @@ namespace MediaMonkey_Remote_Library.Communication.Translators
             {
                 return null;
             }
-            byte[] array;
             using (MemoryStream memoryStream = new MemoryStream())
             {
                 ImageCodecInfo encoder = GetEncoder(ImageFormat.Jpeg);
@@ -667,9 +665,8 @@ namespace MediaMonkey_Remote_Library.Communication.Translators
                 // ToArray still works after Close on a MemoryStream, so taking the bytes after
                 // closing is allowed.
                 memoryStream.Close();
-                array = memoryStream.ToArray();
+                return memoryStream.ToArray();
             }
-            return array;
         }
 
         private static ImageCodecInfo GetEncoder(ImageFormat format)
