@@ -92,7 +92,7 @@ namespace MediaMonkey_Remote_Library.Library
         {
             // The order here is the order shown to the client, and each node's Index follows it
             // after skipped entries are removed.
-            DataType[] DataTypes = new DataType[]
+            DataType[] dataTypes = new DataType[]
             {
                 DataType.AllTracks,
                 DataType.Genre,
@@ -107,7 +107,7 @@ namespace MediaMonkey_Remote_Library.Library
                 DataType.Search,
             };
             var root = new List<LibraryNode>();
-            foreach (var dataType in DataTypes)
+            foreach (var dataType in dataTypes)
             {
                 // A root node that fails to load is logged and left out so the remaining entries
                 // still appear.

@@ -55,24 +55,24 @@ namespace MediaMonkey_Remote_Library.MediaMonkey
 
         private Bitmap Resize(Bitmap b)
         {
-            // Despite its name this holds the larger side, capped at 300 when compressing and 600
-            // otherwise.
-            int SmallerDimension = Math.Max(b.Width, b.Height);
+            // The longest side the copy may have: the larger side, capped at 300 when compressing
+            // and 600 otherwise.
+            int maxSide = Math.Max(b.Width, b.Height);
             if (MMRS.Instance.Settings.CompressArt)
-                SmallerDimension = Math.Min(300, SmallerDimension);
+                maxSide = Math.Min(300, maxSide);
             else
-                SmallerDimension = Math.Min(600, SmallerDimension);
+                maxSide = Math.Min(600, maxSide);
 
             var oW = b.Width;
             var oH = b.Height;
             // Scale factor is the larger side over the cap: a 1200x800 image with cap 600 gives
             // factors 2 and 1.33, so it becomes 600x533. Images smaller than the cap get factor 1
             // and keep their size.
-            var mX = b.Width / (float) SmallerDimension;
-            var mY = b.Height / (float) SmallerDimension;
-            var maxDimension = Math.Max(mX, mY);
-            int width = (int) (oW / maxDimension);
-            int height = (int) (oH / maxDimension);
+            var mX = b.Width / (float) maxSide;
+            var mY = b.Height / (float) maxSide;
+            var factor = Math.Max(mX, mY);
+            int width = (int) (oW / factor);
+            int height = (int) (oH / factor);
             var newBitmap = new Bitmap(width, height);
             var graphics = Graphics.FromImage(newBitmap);
             if (!MMRS.Instance.Settings.CompressArt)

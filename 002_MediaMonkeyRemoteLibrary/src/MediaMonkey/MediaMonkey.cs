@@ -50,7 +50,7 @@ namespace MediaMonkey_Remote_Library.MediaMonkey
         /// </summary>
         public static IEnumerable<string> AutoDetectMediaMonkeyPaths()
         {
-            bool gs(string p) => !string.IsNullOrEmpty(p) && File.Exists(p);
+            bool IsValid(string p) => !string.IsNullOrEmpty(p) && File.Exists(p);
             var folders = new[]
                           {
                               Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86),
@@ -59,14 +59,14 @@ namespace MediaMonkey_Remote_Library.MediaMonkey
 
             foreach (var p in FindRunningMediaMonkeyProcesses(false))
             {
-                if (gs(p.Path))
+                if (IsValid(p.Path))
                     yield return p.Path;
             }
 
             foreach (var folder in folders)
             {
                 var p = System.IO.Path.Combine(folder, "MediaMonkey 5", "MediaMonkey.exe");
-                if (gs(p))
+                if (IsValid(p))
                     yield return p;
             }
         }

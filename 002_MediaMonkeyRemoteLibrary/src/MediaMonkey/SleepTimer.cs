@@ -78,7 +78,7 @@ namespace MediaMonkey_Remote_Library.MediaMonkey
             OnTimerStatusChanged(this);
         }
 
-        private void TimerElapsed(object myobject, ElapsedEventArgs e)
+        private void TimerElapsed(object sender, ElapsedEventArgs e)
         {
             // Stopping before acting makes the timer one-shot and raises the status event, so
             // listeners see it inactive before the action runs.
