@@ -91,7 +91,11 @@ async Task Serve(WebSocket ws, CancellationToken stop)
             else if (method == "Runtime.evaluate") reply["result"] = RunLocked(() => Evaluate(msg.RootElement.GetProperty("params")));
             else reply["error"] = new JsonObject { ["code"] = -32601, ["message"] = $"'{method}' wasn't found" };
             await client.Send(reply.ToJsonString());
-            if (host.Closing) Environment.Exit(0);
+            if (!host.Closing) continue;
+            // The reply must reach the server before the process ends: close the socket and wait for the server's close.
+            try { await ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "", new CancellationTokenSource(2000).Token); }
+            catch (Exception) { }
+            Environment.Exit(0);
         }
     }
     catch (Exception) { }
